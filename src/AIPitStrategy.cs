@@ -332,7 +332,7 @@ namespace FentaTra
 
         public bool Step(RaceCar car, float dt, double exactTime, bool deferProgress = false)
         {
-            if (!planned || car.Done || dt <= 0f) return false;
+            if (!this.planned || car.Done || dt <= 0f) return false;
             float box = PitLane.Signed(car.distance);
             if (!timing)
             {

@@ -27,7 +27,7 @@ namespace FentaTra {
 [Serializable] public sealed class ScoreOutbox { public List<PendingScore> items=new(); }
 public sealed class AccountClient:MonoBehaviour{
  const string BaseUrl="https://bralaza0.example/games/fentatra/api";
- string Url=>BaseUrl;
+ string Url{get{string[] args=Environment.GetCommandLineArgs();int i=Array.IndexOf(args,"-api");return i>=0&&i+1<args.Length?args[i+1]:BaseUrl;}}
  public RacingGame game; public AccountUser User; public PortalPage Page;
  public bool Busy,Ready; public string Message="正在连接账号服务…",SaveStatus="";
  public ScoreRow[]Trials=Array.Empty<ScoreRow>(),Races=Array.Empty<ScoreRow>();
@@ -91,7 +91,7 @@ public sealed class AccountClient:MonoBehaviour{
    // If the player picked guest play while the session check was in flight, the late reply must
    // not sign them back in.
    if(guestChosen)return;
-   if(r.ok){User=r.user;ApplyUser();Page=LoggedIn?PortalPage.LaunchMode:PortalPage.Settings;Message="";}else Message=r.error;
+   if(r.ok){User=r.user;ApplyUser();Page=LoggedIn?PortalPage.Settings:PortalPage.Settings;Message="";}else Message=r.error;
   });
   Busy=false;Ready=true;
  }
@@ -112,7 +112,7 @@ public sealed class AccountClient:MonoBehaviour{
  IEnumerator Auth(string id,string password,bool register){
   Busy=true;guestChosen=false;Message="正在验证…";
   yield return Request(register?"/register":"/login",JsonUtility.ToJson(new AuthRequest{id=id,password=password,native=true}),r=>{
-   if(r.ok){User=r.user;nativeToken=r.sessionToken;SaveToken();ApplyUser();Page=User.has_team?PortalPage.LaunchMode:PortalPage.Profile;
+   if(r.ok){User=r.user;nativeToken=r.sessionToken;SaveToken();ApplyUser();Page=User.has_team?PortalPage.Settings:PortalPage.Profile;
    Message=User.has_team?"登录成功":"请设置自己的车队名称和配色。";}else Message=r.error;});
   Busy=false;
  }

@@ -51,8 +51,8 @@ public sealed class ControlReviewProbe : MonoBehaviour {
     yield return Capture("01-赛站选择.png");
     hud.ReviewSetupPage(1); yield return Capture("02-八支车队名称.png");
     game.accounts.Page=PortalPage.Controls;
-    foreach(var steer in new[]{SteeringControl.Virtual,SteeringControl.Joystick}) {
-      MobileDrive.ResetLayout(); MobileDrive.SetModes(steer,steer==SteeringControl.Virtual?ThrottleControl.Separate:ThrottleControl.Combined);
+    foreach(var steer in new[]{SteeringControl.Buttons,SteeringControl.Joystick}) {
+      MobileDrive.ResetLayout(); MobileDrive.SetModes(steer,steer==SteeringControl.Buttons?ThrottleControl.Fixed:ThrottleControl.Combined);
       yield return Capture("03-操作设置-"+(int)steer+".png");
     }
     MobileDrive.ResetLayout(); MobileDrive.SetModes(SteeringControl.Joystick,ThrottleControl.Combined);

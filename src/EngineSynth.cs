@@ -130,7 +130,7 @@ namespace FentaTra {
 			targetLoad = engine.Load;
 			targetSpeed = Mathf.Clamp01(Mathf.Abs(car.speed) / 91.66667f);
 			targetCut = engine.ShiftCut;
-			targetCabin = game.ViewMode(playerIndex) == RaceGeometry.View.Cockpit ? 1 : 0;
+			targetCabin = game.ViewMode(playerIndex) == 1 ? 1 : 0;
 			targetPan = game.PlayerCount == 2 ? (playerIndex == 0 ? -0.7f : 0.7f) : 0;
 			targetGain = car.retired || game.muted || playerIndex >= game.PlayerCount || !EngineAudible(game.state) ? 0 : game.PlayerCount == 2 ? 0.58f : 0.85f;
 		}

@@ -42,7 +42,7 @@ namespace FentaTra {
 			car.ReceiveImpact(3.3333335f, car.Forward, game.raceTime);
 			car.ReceiveImpact(11.111112f, car.Forward, game.raceTime);
 			sound.Refresh();
-			Check(sound.NonDamagingImpacts == 2 && sound.TriggerCount == 2 && sound.PlayingImpacts == 1 && car.damage.Grade == DamageGrade.Cosmetic && car.damage.Hits == 0, "Every non-damaging collision plays, including two separate impacts in one render frame");
+			Check(sound.NonDamagingImpacts == 2 && sound.TriggerCount == 2 && sound.PlayingImpacts == 1 && car.damage.Grade == DamageGrade.None && car.damage.Hits == 0, "Every non-damaging collision plays, including two separate impacts in one render frame");
 			int countAfterImpact = sound.NonDamagingImpacts;
 			sound.Refresh();
 			Check(sound.NonDamagingImpacts == countAfterImpact, "Consumed collision events are not replayed each frame");

@@ -34,6 +34,8 @@ public sealed class MeshBatch
     }
     public void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d) => Quad(a, b, c, d, Vector2.zero, Vector2.right, Vector2.one, Vector2.up);
 
+    public void Box(Vector3 p, Vector3 size) => Box(p, size, Quaternion.identity);
+
     /// <summary>Centre p, full size, world rotation rot.</summary>
     public void Box(Vector3 p, Vector3 size, Quaternion rot)
     {

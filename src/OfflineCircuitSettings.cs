@@ -26,7 +26,7 @@ public sealed class OfflineCircuitSettings : MonoBehaviour
    else{TextAsset fallback=Resources.Load<TextAsset>("ControlReviewTuning");tuning=fallback==null?new TyreTuning():JsonUtility.FromJson<TyreTuning>(fallback.text);}
    // Mode select applies the general values and other states the road values; failure throws so
    // the previous valid tuning stays in effect.
-   bool valid=tuning!=null&&(game.state==RaceState.ModeSelect?tuning.ApplyFor(game.setup.trackId):tuning.ApplyRoadFor(game.setup.trackId));
+   bool valid=tuning!=null&&(game.state==RaceState.Menu?tuning.ApplyFor(game.setup.trackId):tuning.ApplyRoadFor(game.setup.trackId));
    if(!valid)throw new Exception("参数格式或数值范围不正确");
    foreach(RaceCar c in game.cars)c.surfaceMultiplier=c.OffRoad?VehiclePhysics.OffRoadMultiplier:1f;
    // Cache is updated only after a successful apply, so a bad file keeps retrying each second

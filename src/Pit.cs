@@ -463,7 +463,7 @@ namespace FentaTra
                 Shot("维修完成保留轮胎磨损");
             }
             // After the repair the pit is reopened so the same stop also fits the hard tyres.
-            if (repaired && !installed && car.pit.Phase == PitPhase.None && !string.IsNullOrEmpty(output)) game.OpenPit(0);
+            if (repaired && !installed && car.pit.Phase == PitPhase.Driving && !string.IsNullOrEmpty(output)) game.OpenPit(0);
             if (car.pit.TyreChanges == 1 && !installed)
             {
                 installed = true;

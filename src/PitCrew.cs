@@ -459,7 +459,7 @@ namespace FentaTra
         void RenderCrew(float dt)
         {
             UpdateIncidentAudio();
-            if (game == null || game.state == RaceState.Idle) { if (root != null) root.SetActive(false); return; }
+            if (game == null || game.state == RaceState.Menu) { if (root != null) root.SetActive(false); return; }
             if (root != null && !root.activeSelf) root.SetActive(true);
             if (game == null || game.track == null) return; EnsureReady();
             if (game.state == RaceState.Paused) dt = 0f;
@@ -899,7 +899,7 @@ namespace FentaTra
             if (game.state == RaceState.Paused) cry.Pause();
             else if (audioWasPaused) cry.UnPause();
             audioWasPaused = game.state == RaceState.Paused;
-            if (game.state == RaceState.Idle) cry.Stop();
+            if (game.state == RaceState.Menu) cry.Stop();
         }
 
         public bool NetworkActive

@@ -1438,7 +1438,7 @@ namespace FentaTra
             // Spectating takes priority over every race state, so an online player who has
             // finished or retired sees the lobby view even while the race runs on.
             if (game.online != null && game.online.Spectating) { OnlineSpectatorLobby(); return; }
-            if (game.state == RaceState.Settings) { Portal(); return; }
+            if (game.state == RaceState.Menu) { Portal(); return; }
             // In Finishing, results show at once unless a human car retired; then they wait until
             // finishWait reaches 4 seconds.
             if (game.state == RaceState.Finished ||
@@ -1478,7 +1478,7 @@ namespace FentaTra
         {
             if (game.weather == null || (!game.weather.Raining && game.weather.Wetness <= .001f)) return;
             // The weather strip drops to 400 when the pit panel is open, so the two never overlap.
-            float y = game.cars[0].pit.Phase != PitPhase.Normal ? 400 : game.racePlayers == 2 ? 210 : 244;
+            float y = game.cars[0].pit.Phase != PitPhase.Driving ? 400 : game.racePlayers == 2 ? 210 : 244;
             Rect(W / 2 - 180, y, 360, 32, ink);
             T(game.weather.Status + " · 抓地力 " + (game.cars[0].tyres.Grip * 100).ToString("F0") + "%", W / 2 - 172, y + 1, 344, 30, 18, white, TextAnchor.MiddleCenter);
         }
@@ -1546,7 +1546,7 @@ namespace FentaTra
             // over.
             T(car.retired ? "DNF · 退赛" : (car.progress.finished ? "完成 " : "圈数 ") + Mathf.Min(car.progress.laps + 1, game.raceLaps) + " / " + game.raceLaps, width - 290, 24, 253, 38, 29, white, TextAnchor.MiddleRight);
             T(TimeText(car.retired ? car.retiredAt : car.finishSeconds >= 0 ? car.finishSeconds : game.raceTime), width - 290, 66, 253, 35, 25, white, TextAnchor.MiddleRight);
-            if (car.pit.Phase == PitPhase.Normal)
+            if (car.pit.Phase == PitPhase.Driving)
             {
                 float topY = split ? 255 : 125, panelW = split ? 285 : 322;
                 Rect(17, topY, panelW, 117, ink);
@@ -1581,8 +1581,8 @@ namespace FentaTra
                 && !car.Done && Button("退赛并返回房间大厅", width - 320, 244, 300, 40, false, 20))
                 game.online.Retire();
             // Leaving the pit resets editing, so the next stop starts with clean choices.
-            if (car.pit.Phase == PitPhase.Normal) pitEditing[player]=false;
-            if (car.pit.Phase != PitPhase.Normal && !car.CrewControlsLocked) PitPanel(player, width);
+            if (car.pit.Phase == PitPhase.Driving) pitEditing[player]=false;
+            if (car.pit.Phase != PitPhase.Driving && !car.CrewControlsLocked) PitPanel(player, width);
             else
             {
                 var area = NoticeArea(width, split);

@@ -53,7 +53,7 @@ namespace FentaTra
             trackId = TrackCatalog.Get(trackId).Id;
             if (mode != RaceMode.Competitive) championship = false;
             players = 1;
-            laps = mode == RaceMode.Practice ? 5 : UnityEngine.Mathf.Clamp(laps, 1, MaxLaps);
+            laps = mode == RaceMode.TimeTrial ? 5 : UnityEngine.Mathf.Clamp(laps, 1, MaxLaps);
             teams[0] = UnityEngine.Mathf.Clamp(teams[0], 0, Teams.Length - 1);
             teams[1] = UnityEngine.Mathf.Clamp(teams[1], 0, Teams.Length - 1);
             if (teams[1] == teams[0])
@@ -83,7 +83,7 @@ namespace FentaTra
         public int[] GridTeams()
         {
             Normalize();
-            if (mode == RaceMode.Practice) return new[] { teams[0] };
+            if (mode == RaceMode.TimeTrial) return new[] { teams[0] };
             var grid = new int[Teams.Length];
             grid[0] = teams[0];
             var next = 1;
@@ -109,7 +109,7 @@ namespace FentaTra
                 slots[i] = slots[other];
                 slots[other] = held;
             }
-            if (mode == RaceMode.Practice) System.Array.Resize(ref slots, 1);
+            if (mode == RaceMode.TimeTrial) System.Array.Resize(ref slots, 1);
             return slots;
         }
     }

@@ -181,7 +181,7 @@ namespace FentaTra {
             // Online races are sampled here; other modes call Sample from elsewhere.
             if(game.online!=null&&game.online.Active&&(game.state==RaceState.Racing||game.state==RaceState.Finishing))Sample(game.raceTime);
             if(model==null)return;var c=game.Player;
-            bool show=game.state!=RaceState.Staging&&game.state!=RaceState.Finished&&game.raceLaps==5&&!c.Done;
+            bool show=game.state!=RaceState.Countdown&&game.state!=RaceState.Finished&&game.raceLaps==5&&!c.Done;
             // The ghost is hidden before the green light and after its own recorded duration,
             // which also keeps the interpolation time inside the stored poses.
             float time=(float)game.raceTime;show&=time>=0&&time<=replay.duration;model.gameObject.SetActive(show);if(!show)return;

@@ -114,7 +114,7 @@ namespace FentaTra
         {
             game.enabled = true;
             game.ReturnToMenu();
-            game.SelectTrack(id); game.setup.mode = count > 1 ? RaceMode.Multiplayer : RaceMode.TimeTrial; game.setup.teams[0] = 0; game.setup.tyres[0] = TyreKind.Soft; game.BeginRace(); game.state = RaceState.Racing;
+            game.SelectTrack(id); game.setup.mode = count > 1 ? RaceMode.Competitive : RaceMode.TimeTrial; game.setup.teams[0] = 0; game.setup.tyres[0] = TyreKind.Soft; game.BeginRace(); game.state = RaceState.Racing;
             game.weather.Reset();
             game.enabled = false; clock = 0;
             foreach (RaceCar c in game.cars) { c.aiDriver = null; c.aiTier = AITier.None; c.aiPhysics = false; c.automatic = false; c.aiPit.Disable(); }

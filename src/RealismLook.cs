@@ -446,7 +446,7 @@ namespace FentaTra
             // A change in reachability in either direction clears the wait, so a check runs as
             // soon as the other conditions allow.
             if (now != reachability) { reachability = now; next = 0; }
-            if (game == null || game.accounts == null || game.verificationMode || game.state != RacingGame.State.Menu ||
+            if (game == null || game.accounts == null || game.verificationMode || game.state != RaceState.Menu ||
                 busy || Time.unscaledTime < next) return;
             // Unity reports this before a request can even be sent. Back off
             // while disconnected and retry immediately when routing returns.

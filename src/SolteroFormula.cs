@@ -226,7 +226,7 @@ namespace FentaTra
         {
             if (game==null || game.accounts==null || game.verificationMode) return;
             // Fetching happens only in the menu, or when no online session is active.
-            if (game.state == RacingGame.State.Menu || game.online==null || !game.online.Active)
+            if (game.state == RaceState.Menu || game.online==null || !game.online.Active)
                 if (!Busy && Time.unscaledTime>=next) StartCoroutine(Fetch());
         }
         IEnumerator Fetch()
@@ -246,7 +246,7 @@ namespace FentaTra
                     // applied, and only when no online session is active. In an active online race
                     // nothing is applied, and nothing is stored or adopted.
                     if (parameters!=null &&
-                        (game.state==RacingGame.State.Menu ? parameters.ApplyFor(game.setup.trackId) :
+                        (game.state==RaceState.Menu ? parameters.ApplyFor(game.setup.trackId) :
                         (game.online==null || !game.online.Active) && parameters.ApplyRoadFor(game.setup.trackId)))
                     {
                         Latest=parameters;
@@ -263,7 +263,7 @@ namespace FentaTra
         public void RefreshNow()
         {
             next=0f;
-            if (game!=null && game.state==RacingGame.State.Menu && !Busy) StartCoroutine(Fetch());
+            if (game!=null && game.state==RaceState.Menu && !Busy) StartCoroutine(Fetch());
         }
 
         public void BeforeRace(Action launch)
@@ -278,7 +278,7 @@ namespace FentaTra
             launchPending=true;
             while (Busy) yield return null;
             yield return Fetch();
-            if (game.state==RacingGame.State.Menu)
+            if (game.state==RaceState.Menu)
             {
                 // Latest is reapplied for the chosen track whether or not the fetch just now
                 // succeeded. Its result is ignored and the race launches anyway.

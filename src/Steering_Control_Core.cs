@@ -8,8 +8,8 @@ using UnityEngine.SceneManagement;
 namespace FentaTra
 {
     /// <summary>
-    /// Joystick is fixed at 2, so the stored value 1 has no name.
+    /// Joystick is fixed at 2; the stored value 1 is reserved and MobileDrive maps it to Joystick.
     /// </summary>
-    public enum SteeringControl { Buttons, Joystick = 2 }
+    public enum SteeringControl { Buttons, ReservedFutureOption, Joystick = 2 }
     public enum ThrottleControl { Fixed, Adjustable, Combined }
 }

@@ -444,7 +444,7 @@ namespace FentaTra {
     if (s >= PitLane.EntryEnd && s < PitLane.ExitStart) Ribbon("pavement", s, PitLane.OuterLimit + .5f, PitLane.Barrier + 8f, .025f); // pit-wall apron; the transitions stay grass
    }
    for (float s = PitLane.Entry + 12; s < PitLane.Exit - 10; s += 22) {     // herringbone lines
-    float side = PitLane.Center(s); var a = P(s + 2.8f, side, .115f), b = P(s - 2.8f, side, .115f);
+    float side = PitLane.Center(s); Vector3 a = P(s + 2.8f, side, .115f), b = P(s - 2.8f, side, .115f);
     B("white").Beam(b, a, .24f, .025f); B("white").Beam(P(s, side - 1.25f, .115f), a, .24f, .025f); B("white").Beam(P(s, side + 1.25f, .115f), a, .24f, .025f);
    }
    for (int i = 0; i < 8; i++) { float s = PitLane.BoxDistance(i), box = PitLane.BoxLateral;
