@@ -96,7 +96,7 @@ namespace UnityEngine
 
         internal static void TickAll(float dt)
         {
-            foreach (var system in systems.ToArray())
+            foreach (var system in systems)
                 if (system.playing && !system.paused && system.gameObject.activeInHierarchy) system.Advance(dt);
         }
 
