@@ -183,6 +183,7 @@ namespace FentaTra.Tests
             Assert.Contains("OpenURL " + server.Url + "/online/subscribe", Game.Log);
             Assert.True(Game.Shows("此账号尚未开通会员，请在订阅页面扫码支付并备注游戏账号名称。"));
             Assert.False(Game.Shows("开始比赛  →"));
+            // The start itself (as the account probe calls it) is locked too.
             game.BeginRace();
             Game.Frames(30);
             Assert.Equal(RaceState.Menu, game.state);
@@ -202,6 +203,7 @@ namespace FentaTra.Tests
                 Game.Click("开始比赛  →");
                 Assert.True(Game.UntilReal(() => game.state == RaceState.Countdown), Game.Screen);
                 Assert.Equal(("monaco", 1, RaceMode.Competitive), (game.track.Definition.Id, game.raceLaps, game.setup.mode));
+                // Registered: the same race id again is a duplicate.
                 string race = game.accounts.ActiveRaceId, token = game.accounts.SessionToken;
                 Assert.Contains("\"duplicate\":true", Send(server, "/races", token, new RaceRequest { race_id = race, mode = "competitive", track = "monaco", laps = 1 }));
 
@@ -301,16 +303,17 @@ namespace FentaTra.Tests
         public void RepliesCarryTheServersErrorOrTheGamesOwnFallback() => WithServer(server =>
         {
             var game = Open(server);
-            ApiReply Ask(string path)
+            (bool, string) Ask(string path)
             {
                 ApiReply reply = null;
                 game.accounts.StartCoroutine(game.accounts.Request(path, null, r => reply = r));
                 Assert.True(Game.UntilReal(() => reply != null));
-                return reply;
+                return (reply.ok, reply.error);
             }
-            Assert.Equal((false, "尚未登录：请选择游客游玩，或注册 / 登录账号"), (Ask("/boards?track=spa&laps=5") is var a ? (a.ok, a.error) : default));
-            Assert.Equal((false, "保存失败，请稍后重试"), (Ask("/online/version") is var b ? (b.ok, b.error) : default));
-            Assert.Equal((false, "无法连接账号服务，请检查网络后重试；游客仍可游玩。"), (Ask("/nowhere") is var c ? (c.ok, c.error) : default));
+            Assert.Equal((false, "尚未登录：请选择游客游玩，或注册 / 登录账号"), Ask("/boards?track=spa&laps=5"));
+            // A reply that says nothing of ok or error, and an empty one.
+            Assert.Equal((false, "保存失败，请稍后重试"), Ask("/online/version"));
+            Assert.Equal((false, "无法连接账号服务，请检查网络后重试；游客仍可游玩。"), Ask("/nowhere"));
         });
 
         [Fact]
