@@ -237,18 +237,21 @@ namespace FentaTra.Tests
         }
 
         /// <summary>
-        /// The two RealismLook flags are read once per process, so the built player runs them with its
-        /// own home folder and a few commands on standard input.
+        /// The two RealismLook flags are read once per process, so the built player runs each (the
+        /// baseline look leaves the render-cost flag nothing to change) with its own home folder and a
+        /// few commands on standard input.
         /// </summary>
-        [Fact]
-        public void PlayerStartsARaceWithTheRealismBaselineAndPreviousRenderCost()
+        [Theory]
+        [InlineData("-realism-baseline")]
+        [InlineData("-previous-render-cost")]
+        public void PlayerStartsARaceWithARealismFlag(string flag)
         {
             string build = AppContext.BaseDirectory, home = Path.Combine(Path.GetTempPath(), "race-jobs-" + Guid.NewGuid().ToString("N"));
             string configuration = new DirectoryInfo(build).Parent.Name;
             string player = Path.GetFullPath(Path.Combine(build, "..", "..", "..", "..", "..", "player", "bin", configuration, "net10.0", "player.dll"));
             Assert.True(File.Exists(player), "build the solution first: " + player);
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var arg in new[] { player, "-api", StartTests.NoServer, "-realism-baseline", "-previous-render-cost" }) start.ArgumentList.Add(arg);
+            foreach (var arg in new[] { player, "-api", StartTests.NoServer, flag }) start.ArgumentList.Add(arg);
             start.Environment["HOME"] = home;
             try
             {
