@@ -223,7 +223,7 @@ namespace UnityEngine
         /// <summary>Keeps a drawn text during Repaint: its rectangle clipped by the groups, then the bounding box of its corners through GUI.matrix.</summary>
         static void Record(Rect position, string text, bool field, string name)
         {
-            if (recording == null || !field && string.IsNullOrEmpty(text)) return;
+            if (recording == null || Event.current.type == EventType.Layout || !field && string.IsNullOrEmpty(text)) return;
             var origin = Unclip(new Vector2(position.x, position.y));
             var r = new Rect(origin.x, origin.y, position.width, position.height);
             if (groups.Count > 0) r = Intersect(r, groups[^1].clip);
