@@ -200,7 +200,7 @@ namespace FentaTra
         private bool closeup;
         private string capture;
 
-        public static void Attach(RacingGame game) { }
+        public static void Attach(RacingGame game) { if (System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-capture-pit-rain") >= 0) game.gameObject.AddComponent<PitRainReview>().game = game; }
         public static void LoadLocalTuning() { }
 
         private System.Collections.IEnumerator Start()

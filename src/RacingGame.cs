@@ -342,6 +342,11 @@ namespace FentaTra
             {
                 gameObject.AddComponent<MotionReviewProbe>().game = this; muted = true; Application.runInBackground = true;
             }
+            if (Array.IndexOf(Environment.GetCommandLineArgs(), "-capture-promo") >= 0) gameObject.AddComponent<RacingTrailerCapture>().game = this;
+            if (Array.IndexOf(Environment.GetCommandLineArgs(), "-verify-rail-audio") >= 0) gameObject.AddComponent<RailAudioRuntimeProbe>().game = this;
+            if (Array.IndexOf(Environment.GetCommandLineArgs(), "-capture-trial182") >= 0) gameObject.AddComponent<Trial182Capture>().game = this;
+            if (Array.IndexOf(Environment.GetCommandLineArgs(), "-corner-profile") >= 0) gameObject.AddComponent<CornerReviewProbe>().game = this;
+            gameObject.AddComponent<Trial182Overlay>().game = this;
             // A demo run starts immediately. Every car is then AI-driven.
             if (demo) BeginRace();
             CameraUpdate(true);
