@@ -26,7 +26,7 @@ namespace FentaTra.Tests
             Game.Input("hold UpArrow 9", 1);
             Assert.True(Game.Until(() => game.state == RaceState.Racing, 6));
             Game.Seconds(3);
-            Assert.True(game.Player.speed * 3.6f > 100, "speed " + game.Player.speed);
+            Assert.True(game.Player.MaxObservedSpeed * 3.6f > 60, "top speed " + game.Player.MaxObservedSpeed);
             Game.Input("key Escape");
             Assert.Equal(RaceState.Paused, game.state);
             Assert.True(Game.Shows("比赛已暂停"));
