@@ -14,7 +14,7 @@ namespace FentaTra.Tests
         /// <summary>Frames of six of the game's 1/60 s steps, for the long drives.</summary>
         const float Coarse = 1 / 10f;
 
-        /// <summary>A guest race (no server) from the settings page to the green light.</summary>
+        /// <summary>A guest race (no server) from the settings page to the green light, in coarse frames.</summary>
         static RacingGame Race(params string[] args)
         {
             var game = Game.GuestRace(args.Concat(new[] { "-api", StartTests.NoServer }).ToArray());
@@ -278,7 +278,7 @@ namespace FentaTra.Tests
             Assert.True(Game.Until(() => car.retired, 1));
             Assert.Contains("CAR_RETIRED slot=0", Game.Log);
             Assert.Equal(DamageGrade.Severe, car.damage.Grade);
-            Assert.Equal(2, car.lostWheels);
+            Assert.Equal(2, car.lostWheels);  // the wheel mask: the right front
             Game.Seconds(.5f);
             Assert.Equal(1, car.damageVisuals.DetachedCount);
             Assert.True(car.damageVisuals.ActiveParticles > 0);
