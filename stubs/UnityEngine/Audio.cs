@@ -60,7 +60,12 @@ namespace UnityEngine
         static string Tag(byte[] b, int at) { return System.Text.Encoding.ASCII.GetString(b, at, 4); }
     }
 
-    public sealed class AudioListener : Behaviour { }
+    public sealed class AudioListener : Behaviour
+    {
+        internal static readonly List<AudioListener> all = new List<AudioListener>();
+        internal override void OnCreated() { all.Add(this); }
+        internal override void OnDestroyedInternal() { all.Remove(this); }
+    }
 
     public sealed class AudioSettings
     {
@@ -75,6 +80,9 @@ namespace UnityEngine
         double position; // in clip samples
         readonly List<Shot> shots = new List<Shot>();
         float[] output; // the last mixed block, stereo interleaved
+        internal static readonly List<AudioSource> all = new List<AudioSource>();
+        internal override void OnCreated() { all.Add(this); }
+        internal override void OnDestroyedInternal() { all.Remove(this); }
 
         public AudioClip clip { get; set; }
         public bool loop { get; set; }
@@ -151,8 +159,8 @@ namespace UnityEngine
             int frames = (int)Math.Min(due, rate / 3); due -= Math.Floor(due);
             if (frames <= 0) return;
             if (heard == null || heard.Length != frames * 2) heard = new float[frames * 2]; else Array.Clear(heard);
-            foreach (var source in Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None)) source.Render(heard);
-            foreach (var listener in Object.FindObjectsByType<AudioListener>(FindObjectsSortMode.None))
+            foreach (var source in AudioSource.all.ToArray()) if (source.gameObject.activeInHierarchy) source.Render(heard);
+            foreach (var listener in AudioListener.all)
                 if (listener.isActiveAndEnabled) { Filter(listener.gameObject, heard); break; }
         }
         internal static void Filter(GameObject go, float[] data)
