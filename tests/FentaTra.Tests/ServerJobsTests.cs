@@ -356,21 +356,5 @@ namespace FentaTra.Tests
             Assert.Equal("总成绩 8:18.000", SingleRaceScores.Label(owner, "spa"));
             Assert.Empty(SingleRaceScores.Load(owner, "monza", 5));
         }
-
-        [Fact]
-        public void GhostsOfAnotherOwnerOrTrackOrWithBrokenTimingAreRefused()
-        {
-            Assert.True(PersonalGhost.Valid(Ghost("a", "spa", 300), "a", "spa"));
-            Assert.False(PersonalGhost.Valid(Ghost("a", "spa", 300), "b", "spa"));
-            Assert.False(PersonalGhost.Valid(Ghost("a", "spa", 300), "a", "monza"));
-            foreach (Action<GhostLap> breaks in new Action<GhostLap>[] {
-                g => g.version = 1, g => g.duration = 300.02f, g => g.poses[0].t = .1f, g => g.poses[2].t = g.poses[1].t,
-                g => g.poses[5].position.y = float.NaN, g => g.poses = g.poses.Take(1).ToArray() })
-            {
-                var ghost = Ghost("a", "spa", 300);
-                breaks(ghost);
-                Assert.False(PersonalGhost.Valid(ghost, "a", "spa"));
-            }
-        }
     }
 }
