@@ -392,7 +392,9 @@ namespace FentaTra
         void PublishPacket()
         {
             var ranked=game.Ranked();var states=new List<OnlineCarState>();
-            foreach(var c in game.cars){var s=c.CaptureOnline();s.gap=RaceTimeline.Label(c,ranked[0],game.raceTime);states.Add(s);}
+            // Gaps are measured on the host's own timelines, not taken from the copies its last
+            // snapshot brought back.
+            foreach(var c in game.cars){c.networkGap="";var s=c.CaptureOnline();s.gap=RaceTimeline.Label(c,ranked[0],game.raceTime);states.Add(s);}
             Send(new OnlinePacket{type="snapshot",race=Room.race,seq=++snapshotSequence,time=simulationTime,cars=states.ToArray(),weather=game.weather.CaptureOnline()});
         }
         void AcceptState(OnlinePacket p)

@@ -885,9 +885,9 @@ namespace FentaTra
         {
             list.Clear();
             list.AddRange(cars);
-            // Server ranks are used only when every car has a positive networkRank. A single
-            // unranked car falls back to the local race ordering.
-            bool network = online != null && online.Active && cars.TrueForAll(c => c.networkRank > 0);
+            // A guest uses the host's ranks, only when every car has a positive networkRank. A single
+            // unranked car falls back to the local race ordering, which the host always ranks by.
+            bool network = online != null && online.Active && !online.IsHost && cars.TrueForAll(c => c.networkRank > 0);
             // Insertion sort is stable and, for up to 8 cars, cheap. It reuses the caller's list,
             // so the per-step simulationOrder makes no new allocation.
             for (int i = 1; i < list.Count; i++)

@@ -226,6 +226,10 @@ namespace FentaTra.Tests
             // Bob's inputs drive his car in Alice's race; his client follows her snapshots.
             Assert.True(Game.UntilReal(() => bobCar().speed > 10), "bob's car " + bobCar().speed);
             bob.Until("联机 · 位置");
+            // Bob drives past Alice, who waits on the grid: the host ranks him first, and so does his client.
+            Assert.True(Game.UntilReal(() => bobCar().ClassificationDistance > game.Player.ClassificationDistance + 20 && bobCar().networkRank == 1), bobCar().networkRank + "");
+            bob.Until("联机 · 位置 1 / 2");
+            Assert.True(Game.UntilReal(() => bobCar().networkGap == "领跑" && game.Player.networkGap != "领跑"));
             // Actions reach the host: Bob's recovery, and Alice's own, which comes back to her.
             bob.Do("key R");
             Assert.True(Game.UntilReal(() => bobCar().resets == 1));
@@ -239,6 +243,7 @@ namespace FentaTra.Tests
             Assert.True(Game.UntilReal(() => game.Player.progress.finished, 60), game.Player.distance + "");
             Time.captureDeltaTime = Game.Step;
             Assert.True(Game.UntilReal(() => online.Room.champion == "alice" && Game.Shows("你已完赛 · 第 1 名")));
+            Assert.True(Game.UntilReal(() => game.Player.networkGap == "领跑" && bobCar().networkGap != "领跑"));
             Assert.True(Game.Shows("比赛实况 / 观赛大厅"));
 
             // Bob retires; the race is complete with Alice's finish and Bob's retirement.
