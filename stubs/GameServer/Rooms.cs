@@ -15,14 +15,13 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 
 namespace GameServer {
 static class Rooms {
  // The game's own lobby defaults (RaceParameters: lobbyChoiceSeconds, lobbyTyreSeconds, lobbyDefaultTyre), the five start lights,
- // the eight-second rematch window (RaceHUD), and four players at most.
+ // the eight-second rematch window (RaceHUD), and four players at most; a load still unfinished after 30 s is called off.
  const double ChoiceSeconds = 5, TyreSeconds = 5, StartSeconds = 5, JoinSeconds = 8, LoadSeconds = 30;
  // A client's copy of the server clock is only as exact as half a round trip: a start sent as its deadlines run out still counts.
  const double ClockSlack = .25;
