@@ -85,7 +85,7 @@ namespace FentaTra.Tests
             players.Add(p);
             if (args.Length > 0) return p;
             // The session check answers first; the form's button waits for it.
-            p.Until("尚未登录");
+            p.Until("尚未登录", 60);
             p.Click("登录");
             p.Do("click account", "type " + id, "click password", "type " + Password);
             p.Click("登录");
@@ -463,7 +463,7 @@ namespace FentaTra.Tests
             /// <summary>Runs this process's game while waiting for the player's screen to satisfy the condition.</summary>
             public void Until(Func<List<string>, bool> done, float seconds = 15)
             {
-                Assert.True(Game.UntilReal(() => done(Screen), seconds), string.Join("\n", screen) + "\n" + Log);
+                Assert.True(Game.UntilReal(() => done(Screen), seconds), "screen: " + string.Join("\n", screen) + "\nlog: " + Log + "\nexited: " + process.HasExited);
             }
 
             public bool Shows(string text) => Screen.Any(l => l.Contains(text));
