@@ -24,6 +24,9 @@ namespace FentaTra.Tests
         readonly string temp = Directory.CreateTempSubdirectory("online-tests-").FullName;
         readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
 
+        // The child players' waits run this process's frames: a test before may have left its game quit.
+        public OnlineTests() { EngineHost.Reset(); }
+
         public void Dispose()
         {
             EngineHost.Reset();
