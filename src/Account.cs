@@ -91,7 +91,7 @@ public sealed class AccountClient:MonoBehaviour{
    // If the player picked guest play while the session check was in flight, the late reply must
    // not sign them back in.
    if(guestChosen)return;
-   if(r.ok){User=r.user;ApplyUser();Page=LoggedIn?PortalPage.Settings:PortalPage.Settings;Message="";}else Message=r.error;
+   if(r.ok){User=r.user;ApplyUser();Page=PortalPage.Settings;Message="";}else Message=r.error;
   });
   Busy=false;Ready=true;
  }

@@ -47,6 +47,7 @@ namespace FentaTra
         public readonly ERSController[] ers = { new ERSController(), new ERSController() };
         public readonly WeatherSystem weather = new WeatherSystem();
         bool menuReview;
+        bool captureRun;
         RaceState beforePause;
         float accumulator;
         float captureTimer;
@@ -260,7 +261,7 @@ namespace FentaTra
         public int cameraMode { get { return viewModes[0]; } }
         public bool verificationMode
         {
-            get { return ControlReview.Enabled || verifyRun || menuReview || MotionReviewProbe.Active != null; }
+            get { return ControlReview.Enabled || verifyRun || menuReview || captureRun || MotionReviewProbe.Active != null; }
         }
 
         public bool IsHuman(RaceCar car)
@@ -362,6 +363,8 @@ namespace FentaTra
                 if (args[i] == "-verify-run") { verifyRun = true; demo = muted = true; Application.runInBackground = true; }
                 if (args[i] == "-demo") demo = true;
                 if (args[i] == "-review-ui") { menuReview = true; muted = true; Application.runInBackground = true; }
+                // The captures set up their own races, which BeginRace builds at once as in a verify run.
+                if (args[i] == "-capture-pit-rain" || args[i] == "-capture-promo" || args[i] == "-verify-rail-audio" || args[i] == "-capture-trial182" || args[i] == "-corner-profile") captureRun = true;
                 // "-key value" pairs are stored only when the value does not start with "-". A
                 // repeated key keeps its last value.
                 if (args[i].StartsWith("-") && i + 1 < args.Length && !args[i + 1].StartsWith("-")) options[args[i].Substring(1)] = args[i + 1];

@@ -23,6 +23,13 @@ namespace FentaTra.Tests
             return EngineHost.QuitRequested;
         }
 
+        /// <summary>Runs until the capture has set up its race (by default, once it forces Racing), then checks the track and the cars it races with.</summary>
+        static void RacesOn(RacingGame game, string track, int cars, Func<bool> setUp = null)
+        {
+            RunToEnd(20, setUp ?? (() => game.state == RaceState.Racing));
+            Assert.Equal((track, cars), (game.track.Definition.Id, game.cars.Count));
+        }
+
         string[] Files(string pattern = "*") =>
             Directory.GetFiles(folder, pattern, SearchOption.AllDirectories).Select(f => Path.GetRelativePath(folder, f)).OrderBy(f => f, StringComparer.Ordinal).ToArray();
 
@@ -92,7 +99,8 @@ namespace FentaTra.Tests
         [Fact]
         public void J31_PitRainCaptureServicesWetTyresAndRepairAndPasses()
         {
-            Game.Start("-capture-pit-rain", folder, "-api", StartTests.NoServer);
+            var game = Game.Start("-capture-pit-rain", folder, "-api", StartTests.NoServer);
+            RacesOn(game, "soltero", 1);
             Assert.True(RunToEnd(30), Game.Log);
             Assert.Contains("PIT_CREW_FPS ", Game.Log);
             Assert.Contains("PIT_RAIN_RUNTIME_PASS", Game.Log);
@@ -103,7 +111,8 @@ namespace FentaTra.Tests
         [Fact]
         public void J31_PromoProbeRendersEightShotsWithContactsAPitServiceAndAudio()
         {
-            Game.Start("-capture-promo", folder, "-promo-probe", "-api", StartTests.NoServer);
+            var game = Game.Start("-capture-promo", folder, "-promo-probe", "-api", StartTests.NoServer);
+            RacesOn(game, "spa", 8, () => Game.Log.Contains("TRAILER SHOT spa-pack"));
             Assert.True(RunToEnd(60), Game.Log);
             Assert.Contains("TRAILER COMPLETE frames=900 seconds=30", Game.Log);
             Assert.Contains("TRAILER SERVICE_START frame=", Game.Log);
@@ -126,6 +135,7 @@ namespace FentaTra.Tests
         public void J31_RailAudioCheckFailsOnTheSilentPlaceholderClips()
         {
             var game = Game.Start("-verify-rail-audio", folder, "-api", StartTests.NoServer);
+            RacesOn(game, "monza", 1);
             Assert.True(RunToEnd(30), Game.Log);
             Assert.Equal(1, EngineHost.ExitCode);
             Assert.Contains("System.Exception: Mixer output from 8 m/s impact: peak=0, dent=", Game.Log);
@@ -139,7 +149,8 @@ namespace FentaTra.Tests
         [Fact]
         public void J31_GuardrailCaptureDentsTheRailInThreeScenariosAndPasses()
         {
-            Game.Start("-capture-trial182", folder, "-api", StartTests.NoServer);
+            var game = Game.Start("-capture-trial182", folder, "-api", StartTests.NoServer);
+            RacesOn(game, "monza", 1);
             Assert.True(RunToEnd(60), Game.Log);
             Assert.Contains("GUARDRAIL_RUNTIME_PASS", Game.Log);
             Assert.StartsWith("PASS continuous rail denting", File.ReadAllText(Path.Combine(folder, "runtime-pass.txt")));
@@ -158,7 +169,8 @@ namespace FentaTra.Tests
         [Fact]
         public void J31_CornerProfileWritesItsSummaryAndScreenshot()
         {
-            Game.Start("-corner-profile", folder, "-api", StartTests.NoServer);
+            var game = Game.Start("-corner-profile", folder, "-api", StartTests.NoServer);
+            RacesOn(game, "silverstone", 8);
             Assert.True(Game.UntilReal(() => EngineHost.QuitRequested, 50), Game.Log);
             Assert.Contains("RENDER_ONLY Silverstone 1280x720; desktop, not Android; samples=", Game.Log);
             var summary = File.ReadAllLines(Path.Combine(folder, "summary.txt"));
