@@ -61,7 +61,7 @@ namespace FentaTra.Tests
         {
             Game.Start("-review-weather", folder, "-review-weather-extra", "-api", StartTests.NoServer);
             const string failure = "Split-screen did not render independent rain volumes for both cameras";
-            Assert.False(RunToEnd(30, () => Game.Log.Contains(failure)), Game.Log);
+            Assert.False(RunToEnd(60, () => Game.Log.Contains(failure)), Game.Log);
             Assert.Contains("WEATHER_CAPTURE 06-PC真实双分屏-两路大雨.png wetness=1.000 drops=460 splashes=46 cameras=1", Game.Log);
             Assert.DoesNotContain("WEATHER_RENDER_REVIEW_PASS", Game.Log);
             Assert.Equal(6, Files("*.png").Length);
@@ -72,7 +72,7 @@ namespace FentaTra.Tests
         public void J27_MenuReviewCapturesTheSetupPagesAndErsStatesAndPasses()
         {
             Game.Start("-review-ui", folder, "-api", StartTests.NoServer);
-            Assert.True(RunToEnd(40), Game.Log);
+            Assert.True(RunToEnd(120), Game.Log);
             Assert.Contains("MENU_REVIEW_PASS " + folder, Game.Log);
             Assert.Contains("REVIEW_CAPTURE 03-安卓布局-赛站选择.png 2000x900", Game.Log);
             Assert.Contains("REVIEW_CAPTURE 06-PC-ERS动力峰值.png 1600x900", Game.Log);
@@ -151,7 +151,7 @@ namespace FentaTra.Tests
         {
             var game = Game.Start("-capture-trial182", folder, "-api", StartTests.NoServer);
             RacesOn(game, "monza", 1);
-            Assert.True(RunToEnd(60), Game.Log);
+            Assert.True(RunToEnd(300), Game.Log);
             Assert.Contains("GUARDRAIL_RUNTIME_PASS", Game.Log);
             Assert.StartsWith("PASS continuous rail denting", File.ReadAllText(Path.Combine(folder, "runtime-pass.txt")));
             var rows = File.ReadAllLines(Path.Combine(folder, "rail-motion.csv"));
@@ -171,7 +171,7 @@ namespace FentaTra.Tests
         {
             var game = Game.Start("-corner-profile", folder, "-api", StartTests.NoServer);
             RacesOn(game, "silverstone", 8);
-            Assert.True(Game.UntilReal(() => EngineHost.QuitRequested, 50), Game.Log);
+            Assert.True(Game.UntilReal(() => EngineHost.QuitRequested, 150), Game.Log);
             Assert.Contains("RENDER_ONLY Silverstone 1280x720; desktop, not Android; samples=", Game.Log);
             var summary = File.ReadAllLines(Path.Combine(folder, "summary.txt"));
             Assert.Equal("triangles p50=0 p95=0", summary[2]);

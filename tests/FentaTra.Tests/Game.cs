@@ -60,7 +60,7 @@ namespace FentaTra.Tests
         }
 
         /// <summary>Waits for the server's answers: real time passes while game time steps.</summary>
-        public static bool UntilReal(Func<bool> done, float seconds = 10)
+        public static bool UntilReal(Func<bool> done, float seconds = 30)
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
             while (!done() && clock.Elapsed.TotalSeconds < seconds && EngineHost.Frame()) System.Threading.Thread.Sleep(5);

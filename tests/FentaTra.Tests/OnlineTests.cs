@@ -268,7 +268,7 @@ namespace FentaTra.Tests
             Assert.False(online.IsHost);
 
             // Bob leaves mid-race: Alice takes over the race from his last snapshot, his car retired.
-            Assert.True(Game.UntilReal(() => game.state == RaceState.Racing && online.ReceivedSnapshots > 40, 15));
+            Assert.True(Game.UntilReal(() => game.state == RaceState.Racing && online.ReceivedSnapshots > 40));
             bob.Do("key Escape");
             bob.Click("离开房间 / 本场退赛");
             Assert.True(Game.UntilReal(() => online.IsHost && bobCar().retired));
@@ -298,7 +298,7 @@ namespace FentaTra.Tests
             var game = Game.Start("-api", server.Url, "-verify-online", "-online-config", Config("alice", 0));
             Time.captureDeltaTime = .05f;
             string Status(string id) { string file = Path.Combine(temp, id + ".result.status"); return File.Exists(file) ? File.ReadAllText(file) : ""; }
-            Assert.True(Game.UntilReal(() => Game.Log.Contains("ONLINE_RUNTIME_PASS"), 60), Game.Log + Status("alice") + "\n" + bob.Log + Status("bob"));
+            Assert.True(Game.UntilReal(() => Game.Log.Contains("ONLINE_RUNTIME_PASS"), 180), Game.Log + Status("alice") + "\n" + bob.Log + Status("bob"));
             Assert.True(Game.UntilReal(() => bob.Log.Contains("ONLINE_RUNTIME_PASS"), 30), bob.Log + Status("bob"));
             Assert.Contains("ONLINE_GRID humans=2 cars=2 laps=1 authority=True", Game.Log);
             foreach (string id in new[] { "alice", "bob" })

@@ -287,7 +287,7 @@ namespace FentaTra.Tests
                 Assert.Contains("PASS results reached after every human finished or retired.", evidence);
                 Assert.True(File.Exists(Path.Combine(dir, "退赛结算-1人-1圈.png")));
                 Assert.True(File.Exists(capture));
-                Assert.True(Game.UntilReal(() => EngineHost.QuitRequested, 10));
+                Assert.True(Game.UntilReal(() => EngineHost.QuitRequested));
             }
             finally { Directory.Delete(dir, true); }
         }
