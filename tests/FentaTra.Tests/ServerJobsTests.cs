@@ -183,9 +183,9 @@ namespace FentaTra.Tests
             Assert.Contains("OpenURL " + server.Url + "/online/subscribe", Game.Log);
             Assert.True(Game.Shows("此账号尚未开通会员，请在订阅页面扫码支付并备注游戏账号名称。"));
             Assert.False(Game.Shows("开始比赛  →"));
-            // The start itself (as the account probe calls it) is locked too.
+            // The start itself (as the account probe calls it) is locked too, once the server's tuning has come.
             game.BeginRace();
-            Game.Frames(30);
+            Game.UntilReal(() => game.accounts.Message.EndsWith("请订阅后再进入游戏。"));
             Assert.Equal(RaceState.Menu, game.state);
             Assert.Equal("此账号尚未开通会员；请订阅后再进入游戏。", game.accounts.Message);
         });
@@ -235,7 +235,7 @@ namespace FentaTra.Tests
             Game.Click("下一步：赛车与轮胎  →");
             Game.Click("开始比赛  →");
             Time.captureDeltaTime = .1f;
-            Assert.True(Game.Until(() => game.state == RaceState.Racing, 8));
+            Assert.True(Game.UntilReal(() => game.state == RaceState.Racing));
             // The cloud's replies wait while the car races; pausing lets them in: the faster local ghost goes up.
             var cloud = game.GetComponent<GhostCloud>();
             Assert.False(Game.UntilReal(() => cloud.Status.EndsWith(TrackCatalog.Label("soltero")), 1), cloud.Status);
