@@ -125,6 +125,8 @@ namespace FentaTra.Tests
             Assert.Equal((RaceState.Paused, paused), (game.state, game.raceTime));
             Game.Input("key Escape", 1);
             Assert.Equal(RaceState.Racing, game.state);
+            // R sets the car back at its last gate: with the whole field ahead, no car comes from behind into it there.
+            Assert.True(Game.Until(() => game.cars.Skip(1).All(c => c.ClassificationDistance > car.ClassificationDistance), 30));
             Game.Input("key R", 1);
             Assert.Equal((1, 0f), (car.resets, car.speed));
             Assert.True(Mathf.Abs(car.lateral) < 2);
