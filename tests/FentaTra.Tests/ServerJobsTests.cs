@@ -184,10 +184,11 @@ namespace FentaTra.Tests
             Assert.True(Game.Shows("此账号尚未开通会员，请在订阅页面扫码支付并备注游戏账号名称。"));
             Assert.False(Game.Shows("开始比赛  →"));
             // The start itself (as the account probe calls it) is locked too, once the server's tuning has come.
+            const string locked = "此账号尚未开通会员；请订阅后再进入游戏。";
             game.BeginRace();
-            Game.UntilReal(() => game.accounts.Message.EndsWith("请订阅后再进入游戏。"));
+            Game.UntilReal(() => game.accounts.Message == locked);
             Assert.Equal(RaceState.Menu, game.state);
-            Assert.Equal("此账号尚未开通会员；请订阅后再进入游戏。", game.accounts.Message);
+            Assert.Equal(locked, game.accounts.Message);
         });
 
         [Fact]
