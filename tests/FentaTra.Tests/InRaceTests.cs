@@ -125,20 +125,22 @@ namespace FentaTra.Tests
             Assert.Equal((RaceState.Paused, paused), (game.state, game.raceTime));
             Game.Input("key Escape", 1);
             Assert.Equal(RaceState.Racing, game.state);
-            // R sets the car back at its last gate: with the whole field ahead, no car comes from behind into it there.
-            Assert.True(Game.Until(() => game.cars.Skip(1).All(c => c.ClassificationDistance > car.ClassificationDistance), 30));
+            // R sets the car back at its last gate: with the whole field 50 m ahead, no car is there or comes from behind into it.
+            Assert.True(Game.Until(() => game.cars.Skip(1).All(c => c.ClassificationDistance > car.ClassificationDistance + 50), 30));
             Game.Input("key R", 1);
             Assert.Equal((1, 0f), (car.resets, car.speed));
             Assert.True(Mathf.Abs(car.lateral) < 2);
 
-            // The ERS charge comes some 45 to 60 s into the race; the HUD then offers the space bar.
-            Assert.True(Drive(game, c => Lap(game, c), () => ERSPresentation.Ready(game, 0), 70));
+            // The ERS charge comes some 45 to 60 s into the race; the HUD then offers the space bar. It is pressed where some
+            // 400 m of full speed lie ahead: in a slow corner the boost runs the car wide.
+            Func<float, bool> flatOut = d => game.track.TargetSpeed(d) >= VehiclePhysics.MaxSpeed;
+            Assert.True(Drive(game, c => Lap(game, c), () => ERSPresentation.Ready(game, 0) && flatOut(car.distance) && flatOut(car.distance + 200), 70));
             Game.Frames(1);
             Assert.True(Game.Shows("空格键  ·  释放"));
             Game.Input("key Space", 1);
             Assert.True(game.ers[0].Active);
             Assert.False(Game.Shows("空格键  ·  释放"));
-            Game.Frames(20);
+            Drive(game, c => Lap(game, c), () => false, 2); // the wheel stays in hand while the boost builds
             Assert.True(car.ersMultiplier > 1.1f);
 
             Assert.True(Drive(game, c => Lap(game, c), () => game.state == RaceState.Finished, 120), game.state + " at " + car.distance);
