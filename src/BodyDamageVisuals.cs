@@ -54,7 +54,8 @@ namespace FentaTra
         {
             // Crush below 2 mm is ignored and leaves the current shape as is.
             if (crush.Maximum < .002f) return;
-            active = true;
+            // Clearing the shown grade makes the next Show rebuild over the crush shape.
+            active = true; shown = DamageGrade.None;
             foreach (Part part in parts)
             {
                 for (int i = 0; i < part.vertices.Length; i++)

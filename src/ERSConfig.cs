@@ -211,9 +211,10 @@ namespace FentaTra
             next = state.ersNext;
             cooldownStarted = state.ersCooldownStarted;
             cycle = state.ersCycle;
-            // Cleared and then rebuilt by Step from the sent clock, so availability comes from the
-            // timing fields rather than being copied.
+            // Cleared and then rebuilt by Step from the sent clock, so availability and the
+            // multiplier come from the timing fields rather than being copied.
             Available = false;
+            Multiplier = 1f;
             if (!Enabled)
             {
                 started = -1f;

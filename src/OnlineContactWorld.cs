@@ -36,14 +36,13 @@ namespace FentaTra
         void ConstrainCars(List<RaceCar> cars, bool world)
         {
             // Only the first eight cars are handled because every buffer holds eight entries. A
-            // change in count or in any car at a slot rebases that slot to its current render
-            // pose.
+            // change in count rebases every slot, and a change of car at a slot rebases that slot,
+            // to its current render pose.
             int n=Mathf.Min(8,cars.Count); int split=1; bool rebase=count!=n;
-            for(int i=0;i<n;i++) if(owners[i]!=cars[i]) rebase=true;
             for(int i=0;i<n;i++)
             {
                 var c=cars[i]; float h=c.renderRotation.eulerAngles.y;
-                if(rebase){owners[i]=c; safe[i]=c.renderPosition; yaw[i]=h;}
+                if(rebase||owners[i]!=c){owners[i]=c; safe[i]=c.renderPosition; yaw[i]=h;}
                 moves[i]=c.renderPosition-safe[i]; turn[i]=Mathf.DeltaAngle(yaw[i],h);
                 // Splits motion into substeps of at most 1.5 units or 5 degrees. For example, a
                 // 4.2 unit move needs three substeps. The count is capped at twelve below.

@@ -119,9 +119,9 @@ public sealed class RaceCar{
  float railScrapePower,railSlideSpeed;
  public RaceCar(Circuit t,int number,int selectedTeam=-1){track=t;id=number;teamId=selectedTeam<0?number:selectedTeam;team=RaceSetup.Teams[teamId];color=Art.Hex(RaceSetup.Colours[teamId]);accent=Art.Hex(RaceSetup.Accents[teamId]);automatic=id!=0;Reset(3,TyreKind.Medium);}
  /// <summary>
- /// The grid runs two by two, 16 m apart, starting 30 m behind the line. Slots from 4 on start at
- /// 46 m, leaving a gap after the front two rows. For example, slot 5 sits at -46 on the right
- /// (-2.25).
+ /// The grid runs two by two, 16 m apart: slots 2 and 3 start 14 m behind the line, 0 and 1 at
+ /// 30 m, and slots from 4 on at 46 m and 62 m. Slots are drawn at random, so none is pole by its
+ /// number. For example, slot 5 sits at -46 on the right (-2.25).
  /// </summary>
  public void Reset(int raceLaps=3,TyreKind initialTyre=TyreKind.Medium,int gridSlot=-1){ersMultiplier=1;aiNavigation.Reset(id);ResetContactState();ResetSuspension();crush.Reset();wheelMotion.Reset();wheelVisuals?.Reset();tyres.Install(initialTyre);pit.Reset();damage.Reset();collisions.Reset();aiPit.Reset();bodyDamage?.Reset();wallContact=false;touching.Clear();reverseHeld=inPitLane=false;damageVisuals?.Reset();retired=false;retiredAt=-1;retirementDistance=0;lostWheels=0;surfaceMultiplier=1;GridSlot=gridSlot<0?id:Mathf.Clamp(gridSlot,0,RaceSetup.Teams.Length-1);float s=-30+GridSlot/2*16;if(GridSlot>=4)s=-46-(GridSlot-4)/2*16;position=track.Point(s,GridSlot%2==0?2.25f:-2.25f);yaw=Mathf.Atan2(track.Direction(s).x,track.Direction(s).z)*Mathf.Rad2Deg;speed=steer=throttle=brake=0;finishTime=-1;finishSeconds=-1;finalRank=0;TrackProjection projection=track.Project(position,-1,60);index=projection.index;distance=projection.distance;lateral=projection.lateral;progress.Reset(s,raceLaps);timeline.Reset(s);MaxObservedSpeed=0;wallHits=resets=0;stuck=0;engineState.Reset();SyncPresentation();Render();}public Vector3 Forward{get{return Quaternion.Euler(0,yaw,0)*Vector3.forward;}}
  /// <summary>

@@ -796,9 +796,10 @@ namespace FentaTra
             if (action == 1)
             {
                 var original = GUI.matrix;
-                // A mirrored left-arrow image is used for the right button; the matrix is restored
-                // right after.
+                // A mirrored left-arrow image is used for the right button; as in RotateControl the
+                // mirror goes after the existing scale, and the matrix is restored right after.
                 GUIUtility.ScaleAroundPivot(new Vector2(-1, 1), r.center);
+                GUI.matrix = original * (GUI.matrix * original.inverse);
                 Metal("direction-left", r);
                 GUI.matrix = original;
             }

@@ -496,7 +496,7 @@ namespace FentaTra
                     ImmReleaseContext(window, context);
                 }
                 var process = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "osk.exe")) { UseShellExecute = true };
-                Process.Start(process);
+                Process.Start(process)?.Dispose();
                 return "已打开系统键盘，可用本机中文输入法输入聊天内容";
             }
             catch (Exception) { return "已启用输入法，请在聊天框输入；可用 Shift 切换中英文"; }

@@ -44,7 +44,9 @@ public static class TimedAIPace {
             float frequency = Mathf.InverseLerp(1f / table.seconds[index - 1], 1f / table.seconds[index], 1f / seconds);
             return Mathf.Lerp(table.performance[index - 1], table.performance[index], frequency);
         }
-        return 1f;
+        // Slower than the table covers: the last row's performance holds, as the first row's does
+        // at the fast end.
+        return table.performance[table.performance.Length - 1];
     }
     public static float Pace(string id, float seconds){
         TimePaceTable table = Table(id);

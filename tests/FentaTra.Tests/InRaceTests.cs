@@ -434,6 +434,12 @@ namespace FentaTra.Tests
             Assert.InRange(ers.RemainingCooldown(66), ERSConfig.OpportunityMin - 6, ERSConfig.OpportunityMax - 6);
             ers.Step(60 + ERSConfig.OpportunityMax);
             Assert.True(ers.Available);
+
+            // A guest that took the boost mid-ramp from one snapshot drops it with the snapshot that ends it.
+            var guest = new ERSController(); var state = new OnlineCarState();
+            guest.Configure("soltero", 9);
+            Assert.True(ers.Activate(120));
+            Assert.Equal(new[] { 1.1f, 1f }, new[] { 121.5f, 127f }.Select(t => { ers.Step(t); ers.CaptureOnline(state); guest.ApplyOnline(state); return (float)Math.Round(guest.Multiplier, 4); }));
         }
 
         [Fact]
