@@ -82,7 +82,7 @@ namespace FentaTra.Tests
             string report = Path.Combine(Application.persistentDataPath, "feedback-runtime.txt");
             File.Delete(report);
             Game.Start("-verify-feedback", "-api", StartTests.NoServer);
-            Assert.True(Game.Until(() => EngineHost.QuitRequested, 60), Game.Log);
+            Assert.True(Game.UntilReal(() => EngineHost.QuitRequested, 60), Game.Log);
             Assert.Equal(0, EngineHost.ExitCode);
             Assert.Contains("FEEDBACK_RUNTIME_PASS " + report, Game.Log);
             var lines = File.ReadAllLines(report);
@@ -102,7 +102,7 @@ namespace FentaTra.Tests
             try
             {
                 Game.Start("-verify-start-signal", "-signal-evidence", folder, "-api", StartTests.NoServer);
-                Assert.True(Game.Until(() => EngineHost.QuitRequested, 60), Game.Log);
+                Assert.True(Game.UntilReal(() => EngineHost.QuitRequested, 60), Game.Log);
                 var lines = File.ReadAllLines(Path.Combine(folder, "start-runtime.txt"));
                 Assert.Equal("FAIL Actual AudioSource output contains the countdown signal", lines[^1]);
                 Assert.All(lines[..^1], line => Assert.StartsWith("PASS ", line));
