@@ -1,10 +1,3 @@
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using ICSharpCode.SharpZipLib.Zip;
-using UnityEngine;
-using UnityEngine.SceneManagement;
-
 namespace FentaTra
 {
     /// <summary>

@@ -486,9 +486,3 @@ namespace UnityEngine.Rendering
         public static bool isFinished => true;
     }
 }
-
-// Only imported by the game (a using directive); no member is called.
-namespace UnityEngine.SceneManagement
-{
-    public static class SceneManager { }
-}
