@@ -34,7 +34,7 @@ namespace FentaTra
         {
             Clear();
             Active = true;
-            Laps = Mathf.Clamp(laps, 1, 50);
+            Laps = Mathf.Clamp(laps, 1, RaceSetup.MaxLaps);
             for (int team = 0; team < 8; team++)
                 Teams.Add(new ChampionshipTeam { TeamId = team, Name = RaceSetup.Teams[team] });
         }

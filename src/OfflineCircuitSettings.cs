@@ -46,7 +46,7 @@ public sealed class OfflineCircuitSettings : MonoBehaviour
   // The best time is stored only for valid laps of at least 40 seconds, and a stored 0 counts as
   // no record.
   if(game.state==RaceState.Racing||game.state==RaceState.Finished||game.state==RaceState.Finishing)
-  {for(int c=0;c<game.PlayerCount;c++){RaceCar kart=game.cars[c];for(int i=0;i<kart.progress.laps;i++)if(kart.progress.validLaps[i]){float seconds=(float)kart.progress.lapDurations[i];string key="SixCircuit.Best."+game.track.Definition.Id;if(seconds>=40f&&(PlayerPrefs.GetFloat(key,0)==0||seconds<PlayerPrefs.GetFloat(key)))
+  {for(int c=0;c<game.PlayerCount;c++){RaceCar car=game.cars[c];for(int i=0;i<car.progress.laps;i++)if(car.progress.validLaps[i]){float seconds=(float)car.progress.lapDurations[i];string key="SixCircuit.Best."+game.track.Definition.Id;if(seconds>=40f&&(PlayerPrefs.GetFloat(key,0)==0||seconds<PlayerPrefs.GetFloat(key)))
      {PlayerPrefs.SetFloat(key,seconds);PlayerPrefs.Save();}}}}
  }
 }

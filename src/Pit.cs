@@ -165,15 +165,15 @@ namespace FentaTra
                 float distance = PitLane.BoxDistance(car.teamId);
                 Vector3 position = track.Point(distance, PitLane.BoxLateral) + Vector3.up * 0.15f;
                 Quaternion rotation = track.Rotation(distance);
-                Color team = player == 0 ? new Color(1f, 0.62f, 0.07f) : new Color(0.20f, 0.85f, 1.0f);
-                Material highlight = Art.Material("Player " + (player + 1) + " service highlight", team, 0.1f, 0.3f);
+                Color playerColour = player == 0 ? new Color(1f, 0.62f, 0.07f) : new Color(0.20f, 0.85f, 1.0f);
+                Material highlight = Art.Material("Player " + (player + 1) + " service highlight", playerColour, 0.1f, 0.3f);
                 highlight.EnableKeyword("_EMISSION");
-                highlight.SetColor("_EmissionColor", team * 0.8f);
+                highlight.SetColor("_EmissionColor", playerColour * 0.8f);
                 MeshBatch batch = new MeshBatch();
                 // Two cross bars 6 m ahead of and behind the box centre, with two side rails at
                 // ±2.2 m, outline a 4.4 by 12 m stop box.
-                for (int side = -1; side <= 1; side += 2) batch.Box(position + rotation * new Vector3(0f, 0f, side * 6f), new Vector3(4.6f, 0.035f, 0.35f), rotation);
-                for (int side = -1; side <= 1; side += 2) batch.Box(position + rotation * new Vector3(side * 2.2f, 0f, 0f), new Vector3(0.3f, 0.035f, 12.4f), rotation);
+                for (int side = -1; side <= 1; side += 2) batch.Box(position + rotation * new Vector3(0f, 0f, side * PitLane.BoxHalfLength), new Vector3(4.6f, 0.035f, 0.35f), rotation);
+                for (int side = -1; side <= 1; side += 2) batch.Box(position + rotation * new Vector3(side * PitLane.BoxHalfWidth, 0f, 0f), new Vector3(0.3f, 0.035f, 12.4f), rotation);
                 // The arrow shaft runs from 2 m behind the centre to 1.7 m ahead of it, and the
                 // two following beams form the arrowhead.
                 Vector3 vehiclePoint = position + rotation * new Vector3(0f, 0.02f, 1.7f), stoppedPoint = position + rotation * new Vector3(0f, 0.02f, -2f);

@@ -218,7 +218,7 @@ namespace FentaTra
             var steel = Mat("Machined wheel gun and rim", new Color(.52f, .58f, .64f), .88f, .7f);
             var visor = Mat("Reflective smoke helmet visor", new Color(.075f, .14f, .18f), .88f, .96f);
             var piping = Mat("Reflective piping and suit insignia", new Color(.85f, .88f, .9f), .1f, .45f);
-            for (var t = 0; t < 8; t++)
+            for (var t = 0; t < Crew; t++)
             {
                 var suit = Mat(RaceSetup.Teams[t] + " woven race suit", Art.Hex(RaceSetup.Colours[t]), .06f, .25f);
                 suit.mainTexture = Fabric();
@@ -425,22 +425,22 @@ namespace FentaTra
             {
                 var left = side < 0;
                 var foot = new Vector3(side * .145f, .075f, walk * side * .14f + (left ? -.19f : .18f) * crouch);
-                var knee = hip + Vector3.right * side * .11f;
-                // Despite the variable names, the chain runs from the hip-side point to the foot,
-                // with both segments .43 long and the knee folding forward.
-                var hipKnee = Elbow(knee, foot, .43f, .43f, Vector3.forward);
-                Segment(left ? m.leftThigh : m.rightThigh, knee, hipKnee);
-                Segment(left ? m.leftShin : m.rightShin, hipKnee, foot);
+                var hipJoint = hip + Vector3.right * side * .11f;
+                // The chain runs from the hip-side point to the foot, with both segments .43 long
+                // and the knee folding forward.
+                var knee = Elbow(hipJoint, foot, .43f, .43f, Vector3.forward);
+                Segment(left ? m.leftThigh : m.rightThigh, hipJoint, knee);
+                Segment(left ? m.leftShin : m.rightShin, knee, foot);
                 (left ? m.leftFoot : m.rightFoot).localPosition = foot;
                 var shoulder = new Vector3(side * .24f, h + .45f, .02f);
                 var reach = Vector3.Lerp(new Vector3(side * .28f, h + .03f, -walk * side * .10f),
                     new Vector3(side * .14f, h - .09f, .52f + Mathf.Sin(action * 68) * .012f), crouch);
-                var hand = Elbow(shoulder, reach, .3f, .29f, new Vector3(side, .05f, -.3f));
-                Segment(left ? m.leftUpper : m.rightUpper, shoulder, hand);
-                Segment(left ? m.leftLower : m.rightLower, hand, reach);
-                var hd = left ? m.leftHand : m.rightHand;
-                hd.localPosition = reach;
-                hd.localRotation = Quaternion.Euler(crouch * 85, 0, 0);
+                var elbow = Elbow(shoulder, reach, .3f, .29f, new Vector3(side, .05f, -.3f));
+                Segment(left ? m.leftUpper : m.rightUpper, shoulder, elbow);
+                Segment(left ? m.leftLower : m.rightLower, elbow, reach);
+                var hand = left ? m.leftHand : m.rightHand;
+                hand.localPosition = reach;
+                hand.localRotation = Quaternion.Euler(crouch * 85, 0, 0);
             }
             m.tool.gameObject.SetActive(crouch > .35f);
             // The spare wheel shows only for the four tyre roles, while crouched, and in the
@@ -497,7 +497,7 @@ namespace FentaTra
                 {
                     m.car = car; m.carAnchor = car.renderPosition; m.carRotation = Quaternion.Euler(0, car.renderRotation.eulerAngles.y, 0);
                     var local = Quaternion.Inverse(m.carRotation) * (m.standby - m.carAnchor); local.y = 0;
-                    m.routeReady = m.path.Build(local, PitCrewRoute.Work(m.role), 1.64f, 3.22f);
+                    m.routeReady = m.path.Build(local, PitCrewRoute.Work(m.role), PitCrewRoute.HalfWidth, PitCrewRoute.HalfLength);
                 }
                 var old = m.root.position;
                 if (m.routeReady)
@@ -514,8 +514,8 @@ namespace FentaTra
                         var move = Quaternion.Inverse(Quaternion.Euler(0, c.renderRotation.eulerAngles.y, 0));
                         // Both the rendered and the simulated car position are tested, since they
                         // can differ and either could overlap the step.
-                        if (PitCrewRoute.Blocked(move * (old - c.renderPosition), move * (p - c.renderPosition), 1.64f, 3.22f) ||
-                            PitCrewRoute.Blocked(move * (old - c.position), move * (p - c.position), 1.64f, 3.22f)) { free = false; break; }
+                        if (PitCrewRoute.Blocked(move * (old - c.renderPosition), move * (p - c.renderPosition), PitCrewRoute.HalfWidth, PitCrewRoute.HalfLength) ||
+                            PitCrewRoute.Blocked(move * (old - c.position), move * (p - c.position), PitCrewRoute.HalfWidth, PitCrewRoute.HalfLength)) { free = false; break; }
                     }
                     if (free && next != m.along)
                         foreach (var other in members)
@@ -604,10 +604,10 @@ namespace FentaTra
                 // Only members slightly behind the nose up to 100 m ahead and within the car width
                 // plus person and margin widths limit speed.
                 if (forward < -.2f || forward > 100f || Mathf.Abs(Vector3.Dot(offset, from.right)) >
-                    from.halfX + .34f + .42f) continue;
+                    from.halfX + CrewContactRules.Radius + .42f) continue;
                 // The gap removes the car half length, the .34 person radius and a 1.2 m margin; a
                 // member already inside gives zero, so the result stops the car.
-                var gap = Mathf.Max(0, forward - from.halfZ - .34f - 1.2f);
+                var gap = Mathf.Max(0, forward - from.halfZ - CrewContactRules.Radius - 1.2f);
                 // The figure 37.7 is twice a deceleration of about 18.85, so this is the speed
                 // that can stop within the gap, v = sqrt(2·a·gap). A gap of 1 m gives about 6.1
                 // m/s.
@@ -1014,7 +1014,7 @@ namespace FentaTra
                 var l = Quaternion.Inverse(m.carRotation) * (m.standby - m.carAnchor); l.y = 0;
                 // A route is rebuilt locally only if the host had one, so authority passes on
                 // without members jumping.
-                m.routeReady = frame.members[i].route && m.path.Build(l, PitCrewRoute.Work(m.role), 1.64f, 3.22f);
+                m.routeReady = frame.members[i].route && m.path.Build(l, PitCrewRoute.Work(m.role), PitCrewRoute.HalfWidth, PitCrewRoute.HalfLength);
             }
             networkFrames.Clear();
         }
@@ -1166,9 +1166,9 @@ namespace FentaTra
             {
                 // Tries headings 0, +15, -15, +30, -30 and so on, up to 180 degrees, with a small
                 // cost per degree turned.
-                var distance = ((step + 1) / 2) * 15; var side = step % 2 == 0 ? 1 : -1;
-                var turn = preferred * Quaternion.Euler(0, side * distance, 0); var free = true;
-                var score = Mathf.Abs(distance) * .003f;
+                var angle = ((step + 1) / 2) * 15; var side = step % 2 == 0 ? 1 : -1;
+                var turn = preferred * Quaternion.Euler(0, side * angle, 0); var free = true;
+                var score = Mathf.Abs(angle) * .003f;
                 foreach (var sign in new[] { -1, 1 })
                 {
                     var p = m.root.position + turn * Vector3.forward * (sign * 1.4f);

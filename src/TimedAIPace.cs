@@ -41,8 +41,8 @@ public static class TimedAIPace {
             // Interpolates on 1/seconds rather than seconds, so the blend is linear in lap speed.
             // Between 80 s and 100 s, a 90 s target gives t = (1/90 − 1/80)/(1/100 − 1/80) ≈ 0.56,
             // not 0.5.
-            float frequency = Mathf.InverseLerp(1f / table.seconds[index - 1], 1f / table.seconds[index], 1f / seconds);
-            return Mathf.Lerp(table.performance[index - 1], table.performance[index], frequency);
+            float blend = Mathf.InverseLerp(1f / table.seconds[index - 1], 1f / table.seconds[index], 1f / seconds);
+            return Mathf.Lerp(table.performance[index - 1], table.performance[index], blend);
         }
         // Slower than the table covers: the last row's performance holds, as the first row's does
         // at the fast end.
@@ -55,8 +55,8 @@ public static class TimedAIPace {
         if(table == null) return Mathf.Clamp(90f * TrackCatalog.Get(id).PaceRatio / Mathf.Max(1f, seconds), .15f, 1f);
         if(seconds <= table.seconds[0]) return table.pace[0];
         for(int index = 1; index < table.seconds.Length; index++) if(seconds <= table.seconds[index]) {
-            float frequency = Mathf.InverseLerp(1f / table.seconds[index - 1], 1f / table.seconds[index], 1f / seconds);
-            return Mathf.Lerp(table.pace[index - 1], table.pace[index], frequency);
+            float blend = Mathf.InverseLerp(1f / table.seconds[index - 1], 1f / table.seconds[index], 1f / seconds);
+            return Mathf.Lerp(table.pace[index - 1], table.pace[index], blend);
         }
         // Slower than the table covers: pace falls in inverse proportion to time from the last
         // row, with a floor of 0.08. E.g. pace 0.3 at 120 s gives 0.2 at 180 s.

@@ -76,8 +76,7 @@ namespace FentaTra {
    mats["cream"] = Art.Material("Pale limestone", Art.Hex("#C8B994"), 0, 0.23f, null);
    for (int style = 0; style < 4; style++) {
     var m = Art.Material("Mediterranean facade " + style, Color.white, 0, 0.2f, null);
-    var tex = FacadeTexture(style);
-    m.mainTexture = tex;
+    m.mainTexture = FacadeTexture(style);
     mats["facade" + style] = m;
    }
   }
@@ -356,22 +355,22 @@ namespace FentaTra {
   void Ribbon(string mat, float s, float a, float b, float up = 0) {
    // The next slice starts one step on; pavement slices that would hang over a lower part of the
    // road are dropped.
-   var a2 = s + c.Step; if (mat == "pavement" && CoversLowerRoad(s, a, b, up)) return;
+   var sNext = s + c.Step; if (mat == "pavement" && CoversLowerRoad(s, a, b, up)) return;
    float oa = a, oaNext = a, ob = b, obNext = b;
    // On expansion circuits grass and gravel are clamped to the barrier contour at both ends of the
    // slice, so runoff never pokes through the barriers; a slice narrowed to nothing on both ends
    // is skipped.
    if (c.Definition.Expansion && (mat == "grass" || mat == "gravel")) {
     oa = Mathf.Clamp(a, -c.barriers.contour.Edge(s, -1), c.barriers.contour.Edge(s, 1));
-    obNext = Mathf.Clamp(b, -c.barriers.contour.Edge(a2, -1), c.barriers.contour.Edge(a2, 1));
-    oaNext = Mathf.Clamp(a, -c.barriers.contour.Edge(a2, -1), c.barriers.contour.Edge(a2, 1));
+    obNext = Mathf.Clamp(b, -c.barriers.contour.Edge(sNext, -1), c.barriers.contour.Edge(sNext, 1));
+    oaNext = Mathf.Clamp(a, -c.barriers.contour.Edge(sNext, -1), c.barriers.contour.Edge(sNext, 1));
     ob = Mathf.Clamp(b, -c.barriers.contour.Edge(s, -1), c.barriers.contour.Edge(s, 1));
     if (ob - oa < .001f && obNext - oaNext < .001f) return;
    }
    // UVs use the unclamped offsets and distance at 0.2 per metre, so the texture does not stretch
    // where the contour clips the edge.
-   B(mat).Quad(P(s, oa, up), P(a2, oaNext, up), P(a2, obNext, up), P(s, ob, up),
-    new Vector2(a * .2f, s * .2f), new Vector2(a * .2f, a2 * .2f), new Vector2(b * .2f, a2 * .2f), new Vector2(b * .2f, s * .2f));
+   B(mat).Quad(P(s, oa, up), P(sNext, oaNext, up), P(sNext, obNext, up), P(s, ob, up),
+    new Vector2(a * .2f, s * .2f), new Vector2(a * .2f, sNext * .2f), new Vector2(b * .2f, sNext * .2f), new Vector2(b * .2f, s * .2f));
   }
 
   bool CoversLowerRoad(float s, float a, float b, float up) {
@@ -448,8 +447,8 @@ namespace FentaTra {
     B("white").Beam(b, a, .24f, .025f); B("white").Beam(P(s, side - 1.25f, .115f), a, .24f, .025f); B("white").Beam(P(s, side + 1.25f, .115f), a, .24f, .025f);
    }
    for (int i = 0; i < 8; i++) { float s = PitLane.BoxDistance(i), box = PitLane.BoxLateral;
-    for (int side = -1; side <= 1; side += 2) B("concrete").Box(P(s + side * 6, box, .115f), new Vector3(4.4f, .018f, .09f), c.Rotation(s));
-    for (int side = -1; side <= 1; side += 2) B("concrete").Box(P(s, box + side * 2.2f, .115f), new Vector3(.08f, .018f, 12), c.Rotation(s)); }
+    for (int side = -1; side <= 1; side += 2) B("concrete").Box(P(s + side * PitLane.BoxHalfLength, box, .115f), new Vector3(4.4f, .018f, .09f), c.Rotation(s));
+    for (int side = -1; side <= 1; side += 2) B("concrete").Box(P(s, box + side * PitLane.BoxHalfWidth, .115f), new Vector3(.08f, .018f, 12), c.Rotation(s)); }
    foreach (float s in new[] { PitLane.Entry + 20, PitLane.Exit - 40 }) {         // direction boards
     string label = s < 0 ? "PIT ENTRY  >" : "<  PIT EXIT"; float lat = PitLane.Center(s) + 6f;
     B("green").Box(P(s, lat, 2.6f), new Vector3(6, 1.4f, .16f), c.Rotation(s));
@@ -547,7 +546,7 @@ namespace FentaTra {
 
   void Gantry(float s, string label, bool startSignal) {
    var q = c.Rotation(s); var p = P(s);
-   foreach (int side in new[] { -10, 10 }) { float ox = side; LocalBox("steel", p, q, new Vector3(ox, 4.5f, 0), new Vector3(.5f, 9, .5f)); }
+   foreach (int side in new[] { -10, 10 }) LocalBox("steel", p, q, new Vector3(side, 4.5f, 0), new Vector3(.5f, 9, .5f));
    LocalBox("dark", p, q, new Vector3(0, 8.5f, 0), new Vector3(21, 2, .5f));
    Art.Label("Overhead signage", label, P(s, 0, 8.5f) - c.Direction(s) * .3f, q, .18f, Color.white, root);
    if (startSignal) {   // start lights below the gantry
