@@ -149,10 +149,10 @@ namespace FentaTra
                 // Returns the distance to the last safe sample when the path would come within
                 // margin of a barrier.
                 if (Mathf.Abs(l) > track.barriers.Edge(s, (int)direction, false) - margin) return forward - horizon / step;
-                Vector3 next = track.Point(s, l) + Vector3.up * .1f; Vector3 delta = next - p; float step2 = delta.magnitude;
+                Vector3 next = track.Point(s, l) + Vector3.up * .1f; Vector3 delta = next - p; float stepLength = delta.magnitude;
                 float frontSweep;
-                if (track.solids.SweepPath(p, next, 1.55f, 3.1f, out frontSweep)) return travel + step2 * frontSweep;
-                float deltaTime = (travel + step2 * .5f) / Mathf.Max(10f, car.speed);
+                if (track.solids.SweepPath(p, next, 1.55f, 3.1f, out frontSweep)) return travel + stepLength * frontSweep;
+                float deltaTime = (travel + stepLength * .5f) / Mathf.Max(10f, car.speed);
                 SolidBox mine = SolidBox.Make(p + Vector3.up * .73f, new Vector3(3.1f, 1.46f, 6.2f), Quaternion.LookRotation(delta));
                 foreach (RaceCar other in cars)
                 {
@@ -169,7 +169,7 @@ namespace FentaTra
                 }
                 bool offRoad = Mathf.Abs(l) > track.Definition.HalfWidth;
                 Vector3 tangent = delta; tangent.y = 0f; tangent.Normalize();
-                float curvature = Vector3.Angle(heading, tangent) * Mathf.Deg2Rad / Mathf.Max(3f, step2); heading = tangent;
+                float curvature = Vector3.Angle(heading, tangent) * Mathf.Deg2Rad / Mathf.Max(3f, stepLength); heading = tangent;
                 float factor = offRoad ? VehiclePhysics.OffRoadGripMultiplier : 1f;
                 // Cornering speed comes from grip against curvature minus the aerodynamic term;
                 // the .0005 floor keeps the division finite on straights.
@@ -191,8 +191,8 @@ namespace FentaTra
                 }
                 // Cost is the estimated travel time: segment length divided by target speed, with
                 // speed floored at 8 m/s.
-                cost = cost + step2 / Mathf.Max(8f, roadTarget);
-                travel += step2;
+                cost = cost + stepLength / Mathf.Max(8f, roadTarget);
+                travel += stepLength;
                 p = next;
             }
             return horizon;

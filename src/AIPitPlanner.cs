@@ -72,9 +72,9 @@ namespace FentaTra
         {
             // The pit lane stretch plus 25 m; the loss is 4.7 s minus the road time over that
             // stretch, floored at MinimumTransitLoss.
-            float entry = PitLane.Exit + 25f - PitLane.Entry;
-            float roadIndex = Travel(c, entry / Circuit.Length, baseline);
-            return Mathf.Max(AIPitConfig.MinimumTransitLoss, 4.7f - roadIndex);
+            float stretch = PitLane.Exit + 25f - PitLane.Entry;
+            float roadSeconds = Travel(c, stretch / Circuit.Length, baseline);
+            return Mathf.Max(AIPitConfig.MinimumTransitLoss, 4.7f - roadSeconds);
         }
 
         static Tuple<float, AIPitDecision> Optimize(Condition state, float remaining, float baseline, float approach, float box, int depth, float queue)

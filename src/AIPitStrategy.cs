@@ -83,7 +83,7 @@ namespace FentaTra
             // gets an empty range.
             minLaps = Mathf.Max(1, AIPitConfig.MinLapInterval); maxLaps = Mathf.Max(minLaps, AIPitConfig.MaxLapInterval);
             // Stop times are forced into 10 to 20 seconds, with max never below min.
-            minSeconds = Mathf.Clamp(AIPitConfig.MinTotalSeconds, 10f, 20f); maxSeconds = Mathf.Clamp(AIPitConfig.MaxTotalSeconds, minSeconds, 20f);
+            minSeconds = Mathf.Clamp(AIPitConfig.MinTotalSeconds, 10f, AIPitConfig.MaximumVisitSeconds); maxSeconds = Mathf.Clamp(AIPitConfig.MaxTotalSeconds, minSeconds, AIPitConfig.MaximumVisitSeconds);
             Reset();
         }
 
@@ -111,21 +111,20 @@ namespace FentaTra
             this.traffic = traffic;
             // One-lap races and finished cars never pit.
             if (random == null || car.Done || laps <= 1) return false;
-            float box = PitLane.Signed(car.distance);
+            float signedDistance = PitLane.Signed(car.distance);
             // Laps are counted from zero here, so the lap being entered is laps + 1.
             int lapAtEntry = car.progress.laps + 1;
             // A stop is chosen only inside the 300 m decision window from 800 m to 500 m before
             // the box reference, and never on the final lap.
-            if (!planned && car.progress.started && lapAtEntry >= nextLap && lapAtEntry < laps && box >= -800f && box <= -500f)
+            if (!planned && car.progress.started && lapAtEntry >= nextLap && lapAtEntry < laps && signedDistance >= AIPitConfig.PlanStart && signedDistance <= AIPitConfig.PlanEnd)
             {
                 planned = true; timing = false; pitLap = lapAtEntry;
                 // road counts this car plus every unfinished rival, so more cars on track means a
                 // shorter allowed stop.
                 int road = 1; if (traffic != null) foreach (RaceCar other in traffic) if (other != car && !other.Done) road++;
-                float roadAllowance = road;
                 // Example: with 5 cars the cap is max(10, 20 - 5) = 15 s, so a random draw of 18 s
                 // is cut to 15 s; the result never goes below 10 s.
-                targetSeconds = Mathf.Min(Mathf.Max(10f, 20f - roadAllowance), Mathf.Lerp(minSeconds, maxSeconds, (float)random.NextDouble()));
+                targetSeconds = Mathf.Min(Mathf.Max(10f, AIPitConfig.MaximumVisitSeconds - road), Mathf.Lerp(minSeconds, maxSeconds, (float)random.NextDouble()));
                 ++decisions;
             }
             if (!planned) return false;
@@ -133,13 +132,13 @@ namespace FentaTra
             // to Step.
             if (timing) { car.reverseHeld = false; return true; }
             // Between the decision window and 460 m out, normal race driving continues.
-            if (box < -460f) return false;
+            if (signedDistance < -460f) return false;
             PitDriving.Drive(car, false, traffic);
-            float entryAcceleration = 25f, entryBraking = 46.4f, entryDistance = Mathf.Max(0f, PitLane.Entry - box);
+            float entrySpeed = 25f, entryBraking = 46.4f, entryDistance = Mathf.Max(0f, PitLane.Entry - signedDistance);
             // The third term is a braking curve: speed that still allows stopping by the pit
             // entry, with a 25 m/s floor when at the entry.
             float limit = Mathf.Min(car.EffectiveMaxSpeed,
-                car.track.TargetSpeed(car.distance), Mathf.Sqrt(entryAcceleration * entryAcceleration + entryBraking * entryDistance));
+                car.track.TargetSpeed(car.distance), Mathf.Sqrt(entrySpeed * entrySpeed + entryBraking * entryDistance));
             if (traffic != null) foreach (RaceCar other in traffic)
                 {
                     // Cars more than 2.5 m apart vertically are on another level of the circuit
@@ -253,8 +252,8 @@ namespace FentaTra
             Vector3 lateral = Vector3.Cross(Vector3.up, direction).normalized;
             // The heading follows the lane's lateral slope, found by a central difference over 0.8
             // m of route.
-            Vector3 planned = direction + lateral * ((LaneAt(route + .4f) - LaneAt(route - .4f)) / .8f);
-            return Mathf.Atan2(planned.x, planned.z) * Mathf.Rad2Deg;
+            Vector3 plannedHeading = direction + lateral * ((LaneAt(route + .4f) - LaneAt(route - .4f)) / .8f);
+            return Mathf.Atan2(plannedHeading.x, plannedHeading.z) * Mathf.Rad2Deg;
         }
 
         Vector3 ClearMove(RaceCar car, Vector3 move, out bool blocked)
@@ -332,14 +331,14 @@ namespace FentaTra
 
         public bool Step(RaceCar car, float dt, double exactTime, bool deferProgress = false)
         {
-            if (!this.planned || car.Done || dt <= 0f) return false;
-            float box = PitLane.Signed(car.distance);
+            if (!planned || car.Done || dt <= 0f) return false;
+            float signedDistance = PitLane.Signed(car.distance);
             if (!timing)
             {
-                if (box < PitLane.Entry) return false;
+                if (signedDistance < PitLane.Entry) return false;
                 // Entry time is back-dated by dt so the first step already counts one frame of
                 // travel.
-                timing = true; enteredAt = exactTime - dt; LastEntryTime = enteredAt; startRoute = box; startLane = car.lateral;
+                timing = true; enteredAt = exactTime - dt; LastEntryTime = enteredAt; startRoute = signedDistance; startLane = car.lateral;
                 stoppedSeconds = routeClock = BlockedSeconds = 0f;
                 mergeReleased = recovering = hasCommand = false;
                 stopSeconds = 2.5f;
@@ -375,10 +374,10 @@ namespace FentaTra
             float targetClock = Mathf.Min(stationary ? entrySeconds + stopSeconds : targetSeconds, routeClock + dt * slack);
             bool blockedMerge = MergeOccupied(car, boxDistance);
             if (blockedMerge) { targetClock = routeClock; BlockedSeconds += dt; }
-            Vector3 planned = stationary ? Vector3.zero : PathPosition(car, targetClock, boxDistance) - car.position;
-            Vector3 move = planned;
+            Vector3 plannedMove = stationary ? Vector3.zero : PathPosition(car, targetClock, boxDistance) - car.position;
+            Vector3 move = plannedMove;
             // A held merge holds the car still and its clock does not advance.
-            if (blockedMerge) planned = move = Vector3.zero;
+            if (blockedMerge) plannedMove = move = Vector3.zero;
             bool slowed = false;
             float allowedMove = QueueSpeed(car) * dt;
             Vector3 motionHeading = car.Forward;
@@ -408,8 +407,8 @@ namespace FentaTra
                     move = queued;
                 }
             }
-            float estimatedProgress = planned.sqrMagnitude > 1e-7f ?
-                Mathf.Clamp01(Vector3.Dot(move, planned) / planned.sqrMagnitude) : 1f;
+            float estimatedProgress = plannedMove.sqrMagnitude > 1e-7f ?
+                Mathf.Clamp01(Vector3.Dot(move, plannedMove) / plannedMove.sqrMagnitude) : 1f;
             routeClock = estimatedProgress >= .999999f ? targetClock :
                 routeClock + (targetClock - routeClock) * estimatedProgress;
             if (blocked || slowed) 
@@ -467,7 +466,7 @@ namespace FentaTra
                 foreach (int lapIndex in new[] { pitLap - 1, pitLap })
                     if (lapIndex >= 0 && !VisitLapIndices.Contains(lapIndex)) VisitLapIndices.Add(lapIndex);
                 StintDistances.Add(pitLap - lastLap); lastLap = pitLap; visits++; nextLap = lastLap + Interval();
-                timing = this.planned = false; car.inPitLane = false;
+                timing = planned = false; car.inPitLane = false;
             }
             return true;
         }

@@ -94,11 +94,11 @@ namespace FentaTra
                 for (int i = 0; i < part.vertices.Length; i++)
                 {
                     Vector3 v = part.original[i];
-                    float rear = Mathf.Clamp01((v.z * end - .4f) / 1.8f), lateral = Mathf.Clamp01(v.x * side + .3f);
+                    float endWeight = Mathf.Clamp01((v.z * end - .4f) / 1.8f), lateral = Mathf.Clamp01(v.x * side + .3f);
                     // Strength fades with height and is zero above 1.5 m.
-                    float strength = Mathf.Max(rear * .7f, lateral * .45f) * Mathf.Clamp01(1.5f - v.y);
+                    float strength = Mathf.Max(endWeight * .7f, lateral * .45f) * Mathf.Clamp01(1.5f - v.y);
                     v.x -= side * depth * strength;
-                    v.z -= end * depth * rear;
+                    v.z -= end * depth * endWeight;
                     v.y += depth * strength * Mathf.Sin(v.z * 13f + v.x * 17f);
                     part.vertices[i] = v;
                 }

@@ -27,27 +27,27 @@ namespace FentaTra
             // Three rows of count bays: row 0 is the left rail, row 1 the right rail, row 2 the
             // outer pit-lane barrier.
             bays = new RailBay[count * 3];
-            for (int side = 0; side < 3; side++)
+            for (int row = 0; row < 3; row++)
             {
                 for (int i = 0; i < count; i++)
                 {
                     float s = (i + 0.5f) * step;
-                    int sd = side == 0 ? -1 : 1;
-                    bool outer = side == 2;
+                    int side = row == 0 ? -1 : 1;
+                    bool outer = row == 2;
                     int index = track.Wrap((int)(s / track.Step));
-                    float edge = outer ? PitLane.Barrier : contour.Edge(s, sd);
+                    float edge = outer ? PitLane.Barrier : contour.Edge(s, side);
                     // Outer bays exist only along the pit lane; right-side bays are dropped where
                     // the pit opening is.
-                    bool exists = outer ? PitLane.InRange(s) : !(sd == 1 && PitLane.Opening(s));
-                    bays[side * count + i] = new RailBay
+                    bool exists = outer ? PitLane.InRange(s) : !(side == 1 && PitLane.Opening(s));
+                    bays[row * count + i] = new RailBay
                     {
                         distance = s,
                         edge = edge,
-                        side = sd,
+                        side = side,
                         outer = outer,
                         exists = exists,
-                        center = track.Point(s, sd * edge),
-                        normal = track.right[index] * sd,
+                        center = track.Point(s, side * edge),
+                        normal = track.right[index] * side,
                         orientation = track.Rotation(s)
                     };
                 }
@@ -146,7 +146,7 @@ namespace FentaTra
                 if (w <= 0f) continue;
                 // Offsets are held within plus or minus 3, which matches the 2.9999 full-crush
                 // test in Contact.
-                b.offset = Mathf.Clamp(b.offset + amount * w, -3f, 3f);
+                b.offset = Mathf.Clamp(b.offset + amount * w, -RailMaterial.MaxDent, RailMaterial.MaxDent);
                 // Work is shared in proportion to weight, so the bays together receive the given
                 // work; sum is floored to avoid dividing by zero.
                 b.work += work * w / Mathf.Max(0.001f, sum);
@@ -228,7 +228,7 @@ namespace FentaTra
             // Existing dent toward the outside of the track; it sets how stiff the rail already
             // is.
             float crush = Mathf.Max(0f, dent * towards * side);
-            float travel = 0f, kinetic = 0f, imagined = 0f;
+            float travel = 0f, kinetic = 0f, normalSpeedDrop = 0f;
             if (normalSpeed > 0.001f)
             {
                 float energy = 0.5f * car.Mass * normalSpeed * normalSpeed;
@@ -241,7 +241,7 @@ namespace FentaTra
                 if (crush + travel >= 2.9999f) kinetic = energy;
                 // Velocity drop matching the absorbed energy, e.g. speed 10, mass 1000, kinetic
                 // 18000 gives 10 - sqrt(100 - 36) = 2.
-                imagined = normalSpeed - Mathf.Sqrt(Mathf.Max(0f, normalSpeed * normalSpeed
+                normalSpeedDrop = normalSpeed - Mathf.Sqrt(Mathf.Max(0f, normalSpeed * normalSpeed
                     - 2f * kinetic / car.Mass));
             }
             Vector3 tangentialOld = car.Velocity - normal * Vector3.Dot(car.Velocity, normal);
@@ -249,13 +249,13 @@ namespace FentaTra
             const float grip = 0.45f;
             // Extra friction ramps in over 5 cm of depth, so light grazing adds little drag.
             float easeIn = grip * Mathf.Clamp01((penetration + 0.012f) / 0.05f) * dt;
-            float frictionDelta = Mathf.Min(tangentialSpeed, 0.22f * imagined + easeIn);
+            float frictionDelta = Mathf.Min(tangentialSpeed, 0.22f * normalSpeedDrop + easeIn);
             float frictionLoss = 0.5f * car.Mass * (tangentialSpeed * tangentialSpeed -
                 (tangentialSpeed - frictionDelta) * (tangentialSpeed - frictionDelta));
-            car.SetVelocity(car.Velocity - normal * imagined - (tangentialSpeed > 0.0001f
+            car.SetVelocity(car.Velocity - normal * normalSpeedDrop - (tangentialSpeed > 0.0001f
                 ? tangentialOld / tangentialSpeed * frictionDelta : Vector3.zero));
-            float lift = car.AddRailLift(normal, imagined, kinetic, normalSpeed, crush, time);
-            LastNormalImpulse = car.Mass * imagined;
+            float lift = car.AddRailLift(normal, normalSpeedDrop, kinetic, normalSpeed, crush, time);
+            LastNormalImpulse = car.Mass * normalSpeedDrop;
             LastLiftEnergy = lift;
             // Energy that went into lift is not counted as absorbed by the rail.
             LastAbsorbedEnergy = kinetic + frictionLoss - lift;
@@ -313,21 +313,21 @@ namespace FentaTra
                     starts[b] = batch.VertexCount;
                     owners[b] = chunk;
                     var samples = new List<float>();
-                    float center = bay.distance - world.step * 0.5f;
+                    float start = bay.distance - world.step * 0.5f;
                     int sub = 8;
                     for (int plane = 0; plane < 3; plane++)
                     {
                         for (int p = 0; p < sub; p++)
-                            Beam(batch, samples, bay, center + p * world.step / sub,
-                                center + (p + 1) * world.step / sub, 0.35f + plane * 0.24f,
+                            Beam(batch, samples, bay, start + p * world.step / sub,
+                                start + (p + 1) * world.step / sub, 0.35f + plane * 0.24f,
                                 0.12f, 0.18f);
                     }
                     for (int p = 0; p < 4; p++)
                         for (int o = 0; o < 4; o++)
-                            Beam(batch, samples, bay, center + o * world.step / 4f,
-                                center + (o + 1) * world.step / 4f, 1.4f + p * 0.5f,
+                            Beam(batch, samples, bay, start + o * world.step / 4f,
+                                start + (o + 1) * world.step / 4f, 1.4f + p * 0.5f,
                                 0.022f, 0.022f, 0.30f);
-                    foreach (float post in new float[] { center, center + world.step * 0.5f })
+                    foreach (float post in new float[] { start, start + world.step * 0.5f })
                     {
                         if (bay.outer && PitAccess.Opening(post)) continue;
                         int begin = batch.VertexCount;
@@ -338,10 +338,10 @@ namespace FentaTra
                         for (int n = begin; n < batch.VertexCount; n++) samples.Add(post);
                     }
                     int upright = batch.VertexCount;
-                    if (!bay.outer || !PitAccess.Opening(center))
-                        batch.Box(world.Point(center, bay.side, bay.outer) + bay.normal * 0.30f +
+                    if (!bay.outer || !PitAccess.Opening(start))
+                        batch.Box(world.Point(start, bay.side, bay.outer) + bay.normal * 0.30f +
                             Vector3.up * 1.80f, new Vector3(0.045f, 2.8f, 0.045f), bay.orientation);
-                    for (int n = upright; n < batch.VertexCount; n++) samples.Add(center);
+                    for (int n = upright; n < batch.VertexCount; n++) samples.Add(start);
                     counts[b] = batch.VertexCount - starts[b];
                     distances[b] = samples.ToArray();
                 }
@@ -370,12 +370,12 @@ namespace FentaTra
                 n0 * setback;
             Vector3 c1 = world.Point(s1, bay.side, bay.outer) + Vector3.up * h +
                 n1 * setback;
-            Vector3 ac = n0 * width * 0.5f, b1 = n1 * width * 0.5f;
+            Vector3 half0 = n0 * width * 0.5f, half1 = n1 * width * 0.5f;
             Vector3 t = Vector3.up * thickness * 0.5f;
-            batch.Quad(c0 - ac - t, c1 - b1 - t, c1 - b1 + t, c0 - ac + t);
-            batch.Quad(c0 + ac + t, c1 + b1 + t, c1 + b1 - t, c0 + ac - t);
-            batch.Quad(c0 - ac + t, c1 - b1 + t, c1 + b1 + t, c0 + ac + t);
-            batch.Quad(c0 + ac - t, c1 + b1 - t, c1 - b1 - t, c0 - ac - t);
+            batch.Quad(c0 - half0 - t, c1 - half1 - t, c1 - half1 + t, c0 - half0 + t);
+            batch.Quad(c0 + half0 + t, c1 + half1 + t, c1 + half1 - t, c0 + half0 - t);
+            batch.Quad(c0 - half0 + t, c1 - half1 + t, c1 + half1 + t, c0 + half0 + t);
+            batch.Quad(c0 + half0 - t, c1 + half1 - t, c1 - half1 - t, c0 - half0 - t);
             // Four vertices per quad, four quads, each tagged with its end distance.
             for (int i = 0; i < 4; i++) samples.AddRange(new[] { s0, s1, s1, s0 });
         }
@@ -391,10 +391,10 @@ namespace FentaTra
                 float s = distances[id][j];
                 float dent = world.Dent(s, bay.side, bay.outer);
                 // Vertices higher up the rail are pushed up to 12% further than the dent.
-                float state = Mathf.Clamp01((chunk.original[i].y -
+                float heightBoost = Mathf.Clamp01((chunk.original[i].y -
                     world.Point(s, bay.side, bay.outer).y - 0.8f) / 2.4f) * 0.12f;
                 chunk.current[i] = chunk.original[i] + world.Normal(s, bay.side) * dent *
-                    (1f + state);
+                    (1f + heightBoost);
             }
             chunk.dirty = true;
         }

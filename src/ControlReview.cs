@@ -74,15 +74,15 @@ public sealed class ControlReviewProbe : MonoBehaviour {
     game.enabled=false; game.state=RaceState.Racing; Screen.SetResolution(1600,900,false);
     yield return new WaitForSecondsRealtime(0.4f); yield return Capture("06-Windows仅键盘.png");
     MobileDrive.ReviewEnabled=true; MobileDrive.ResetLayout(); MobileDrive.SetModes(SteeringControl.Joystick,ThrottleControl.Combined);
-    var joystick=MobileDrive.ControlRect(3,1600,900);
-    MobileDrive.ProcessPointer(21,TouchPhase.Began,joystick.center,1600,900,1);
+    var slider=MobileDrive.ControlRect(3,1600,900);
+    MobileDrive.ProcessPointer(21,TouchPhase.Began,slider.center,1600,900,1);
     // A drag up on the combined slider is captured as throttle and a drag down as brake. Ending
     // the touch should return it to centre.
-    MobileDrive.ProcessPointer(21,TouchPhase.Moved,joystick.center-Vector2.up*100,1600,900,1);
+    MobileDrive.ProcessPointer(21,TouchPhase.Moved,slider.center-Vector2.up*100,1600,900,1);
     yield return Capture("06-一体滑块-油门.png");
-    MobileDrive.ProcessPointer(21,TouchPhase.Moved,joystick.center+Vector2.up*100,1600,900,1);
+    MobileDrive.ProcessPointer(21,TouchPhase.Moved,slider.center+Vector2.up*100,1600,900,1);
     yield return Capture("06-一体滑块-刹车.png");
-    MobileDrive.ProcessPointer(21,TouchPhase.Ended,joystick.center,1600,900,1);
+    MobileDrive.ProcessPointer(21,TouchPhase.Ended,slider.center,1600,900,1);
     yield return Capture("06-一体滑块-松手回中.png");
     Screen.SetResolution(2400,1350,false); yield return new WaitForSecondsRealtime(0.4f); yield return Capture("07-安卓缩放比赛.png");
     var steering=MobileDrive.ControlRect(0,1600,900); MobileDrive.ProcessPointer(22,TouchPhase.Began,steering.center,1600,900,1);
@@ -107,7 +107,7 @@ public sealed class CornerReviewProbe : MonoBehaviour {
   public RacingGame game;
   string output; double began; bool running;
   ProfilerRecorder triangles,batches;
-  readonly List<float> frames=new List<float>(4000),tris=new List<float>(4000),draws=new List<float>(4000);
+  readonly List<float> frames=new List<float>(4000),tris=new List<float>(4000),batchCounts=new List<float>(4000);
   readonly StableCameraRig cameraRig=new StableCameraRig();
   IEnumerator Start(){
     var cmd=Environment.GetCommandLineArgs();
@@ -147,10 +147,10 @@ public sealed class CornerReviewProbe : MonoBehaviour {
     if(t>4f){
       frames.Add(Time.unscaledDeltaTime*1000f);
       tris.Add((float)triangles.LastValue);
-      draws.Add((float)batches.LastValue);
+      batchCounts.Add((float)batches.LastValue);
     }
     if(t>38){
-      string summary=$"RENDER_ONLY Silverstone 1280x720; desktop, not Android; samples={frames.Count}\nframe_ms p50={P(frames,.5f)} p95={P(frames,.95f)} p99={P(frames,.99f)}\ntriangles p50={P(tris,.5f)} p95={P(tris,.95f)}\nbatches p50={P(draws,.5f)} p95={P(draws,.95f)}\n";
+      string summary=$"RENDER_ONLY Silverstone 1280x720; desktop, not Android; samples={frames.Count}\nframe_ms p50={P(frames,.5f)} p95={P(frames,.95f)} p99={P(frames,.99f)}\ntriangles p50={P(tris,.5f)} p95={P(tris,.95f)}\nbatches p50={P(batchCounts,.5f)} p95={P(batchCounts,.95f)}\n";
       File.WriteAllText(Path.Combine(output,"summary.txt"),summary);
       Debug.Log(summary);
       running=false;ScreenCapture.CaptureScreenshot(Path.Combine(output,"silverstone.png"));
@@ -293,7 +293,7 @@ public sealed class DamageState {
   public void Reset(){Grade=DamageGrade.None;WarningSince=0;Factor=1;ProgressiveLoss=0;Hits=0;LastRelativeKph=0;Revision++;}
 }
 public sealed class CrashVisuals {
-  sealed class LooseWheel{public Transform transform;public Vector3 localPosition;public Quaternion localRotation;public Vector3 velocity,spin;public float radius=.365f;public int trackHint=-1;}
+  sealed class LooseWheel{public Transform transform;public Vector3 localPosition;public Quaternion localRotation;public Vector3 velocity,spin;public float radius=WheelMotion.Radius;public int trackHint=-1;}
   readonly Transform car;
   readonly Circuit circuit;
   readonly List<LooseWheel>wheels=new List<LooseWheel>();
@@ -353,9 +353,8 @@ public sealed class CrashVisuals {
     // Each emitter gets its own material copy, so Reset destroys that copy and never the loaded
     // asset.
     var material=new Material(Resources.Load<Material>("CrashParticle"));
-    // 10 and 1 are Unity's BlendMode OneMinusSrcAlpha and One, so smoke is alpha blended and the
-    // flames are additive.
-    material.SetFloat("_DstBlend",smoke?10:1);renderer.sharedMaterial=material;
+    // Smoke is alpha blended and the flames are additive.
+    material.SetFloat("_DstBlend",smoke?(float)BlendMode.OneMinusSrcAlpha:(float)BlendMode.One);renderer.sharedMaterial=material;
     // Playing and then pausing leaves the system idle until Step advances it by hand through
     // Simulate.
     p.Play();p.Pause();emitters.Add(p);

@@ -146,10 +146,10 @@ namespace FentaTra
             // Before the start, a car on the grid behind the line reports a negative distance
             // rather than nearly a full lap.
             if (finished) return targetLaps * Circuit.Length; if (!started) return distance > Circuit.Length * .5f ? distance - Circuit.Length : 0;
-            float gate = nextGate == 0 ? Circuit.Length : nextGate * Circuit.Length / Gates; float previous = gate - Circuit.Length / Gates;
+            float gate = nextGate == 0 ? Circuit.Length : nextGate * Circuit.Length / Gates; float previousGate = gate - Circuit.Length / Gates;
             // Progress is held between the last passed gate and the next one, so cutting ahead
             // never counts beyond the next gate.
-            float clamped = Mathf.Clamp(distance, Mathf.Max(0, previous), gate);
+            float clamped = Mathf.Clamp(distance, Mathf.Max(0, previousGate), gate);
             // Just after the line, with the next gate still 0, the car counts as a full lap so
             // that its race distance does not drop back before the lap is recorded.
             if (nextGate == 0 && distance < Circuit.Length * .1f) clamped = Circuit.Length;

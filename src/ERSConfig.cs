@@ -239,14 +239,14 @@ namespace FentaTra
             {
                 return speed;
             }
-            var gripFactor = grass ? VehiclePhysics.OffRoadMultiplier : 1f;
+            var surfaceFactor = grass ? VehiclePhysics.OffRoadMultiplier : 1f;
             // 330 km/h converted to m/s, scaled by base index, multiplier and off-road factor.
             // Example: index 1, multiplier 1.2, on tarmac gives about 110 m/s.
-            var displayedMaximum = 330f / 3.6f * baseIndex * multiplier * gripFactor;
+            var displayedMaximum = 330f / 3.6f * baseIndex * multiplier * surfaceFactor;
             if (speed >= displayedMaximum) return speed;
 
             // With multiplier 1.2 and index 1 this adds 6.6 m/s per second at full throttle.
-            var displayedGain = 33f * baseIndex * (multiplier - 1f) * gripFactor;
+            var displayedGain = 33f * baseIndex * (multiplier - 1f) * surfaceFactor;
             var response = Mathf.Clamp01(throttle);
             return Mathf.Min(displayedMaximum, speed + displayedGain * response * dt);
         }

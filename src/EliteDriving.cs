@@ -33,7 +33,7 @@ namespace FentaTra
             return Mathf.Max(TimedAIPace.Minimum(track),value);
         }
         // Convert runtime lap time to bounded AI acceleration multiplier.
-        public static float PaceForSeconds(float seconds,float ignoredLegacyIndex=1.03f)
+        public static float PaceForSeconds(float seconds,float ignoredLegacyIndex=ReferenceIndex)
             =>TimedAIPace.Pace(TrackCatalog.Active.Id,seconds);
     }
     public sealed class AIDriverPace

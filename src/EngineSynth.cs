@@ -128,7 +128,7 @@ namespace FentaTra {
 			EngineTelemetry engine = car.engineState;
 			targetRpm = engine.Rpm;
 			targetLoad = engine.Load;
-			targetSpeed = Mathf.Clamp01(Mathf.Abs(car.speed) / 91.66667f);
+			targetSpeed = Mathf.Clamp01(Mathf.Abs(car.speed) / VehiclePhysics.MaxSpeed);
 			targetCut = engine.ShiftCut;
 			targetCabin = game.ViewMode(playerIndex) == 1 ? 1 : 0;
 			targetPan = game.PlayerCount == 2 ? (playerIndex == 0 ? -0.7f : 0.7f) : 0;

@@ -283,50 +283,49 @@ namespace FentaTra
 
         public List<string> Collect(RacingGame game, RaceCar car)
         {
-            var arrivals = collected;
-            arrivals.Clear();
+            collected.Clear();
             if (car.retired)
             {
-                arrivals.Add(car.lostWheels > 0 ? "撞击起火 · 已退赛，等待比赛结束" :
+                collected.Add(car.lostWheels > 0 ? "撞击起火 · 已退赛，等待比赛结束" :
                     "已退赛 · 等待其他玩家完成比赛");
             }
             else if (car.progress.finished)
             {
-                arrivals.Add("已完赛 · 正在结算比赛");
+                collected.Add("已完赛 · 正在结算比赛");
             }
             else
             {
                 if (car.progress.MissedCheckpoint(car.distance))
                 {
-                    arrivals.Add((MobileDrive.Enabled ? "漏过检查点 · 点击复位，本圈不计最佳" :
+                    collected.Add((MobileDrive.Enabled ? "漏过检查点 · 点击复位，本圈不计最佳" :
                         "漏过检查点 · 按 " + (car.id == 0 ? "R" : "T") + " 复位，本圈不计最佳"));
                 }
                 if (car.progress.CurrentInvalid)
                 {
-                    arrivals.Add("本圈已无效 · 完成当前圈后重新计有效圈");
+                    collected.Add("本圈已无效 · 完成当前圈后重新计有效圈");
                 }
                 if (car.damage.Repairable)
                 {
-                    arrivals.Add(car.damage.Grade == DamageGrade.Light ? "轻度损伤" :
+                    collected.Add(car.damage.Grade == DamageGrade.Light ? "轻度损伤" :
                         CrashRules.Label(car.damage.Grade) + " · 性能持续衰减，尽快进站维修");
                 }
-                if (car.tyres.Index < 0.85f) arrivals.Add("轮胎性能下降，建议进站换胎");
+                if (car.tyres.Index < TyreConfig.WarningIndex) collected.Add("轮胎性能下降，建议进站换胎");
                 var forward = Vector3.Dot(car.Forward, game.track.Direction(car.distance));
                 if (forward < -0.2f && Mathf.Abs(car.speed) > 3f)
                 {
-                    arrivals.Add("逆向行驶 · 请沿赛道方向行驶");
+                    collected.Add("逆向行驶 · 请沿赛道方向行驶");
                 }
                 if (PitLane.IsPaved(car.distance, car.lateral) && car.lateral > Circuit.HalfWidth)
                 {
-                    arrivals.Add("维修区 · 前往 " + RaceSetup.Teams[car.teamId] + " 配色停车位");
+                    collected.Add("维修区 · 前往 " + RaceSetup.Teams[car.teamId] + " 配色停车位");
                 }
                 if (car.speed > game.track.TargetSpeed(car.distance) + 16f / 3.6f)
                 {
-                    arrivals.Add("前方转弯 · 请减速");
+                    collected.Add("前方转弯 · 请减速");
                 }
                 if (car.OffRoad)
                 {
-                    arrivals.Add("路外减速 · 极速 " +
+                    collected.Add("路外减速 · 极速 " +
                         (VehiclePhysics.OffRoadMultiplier * 100f).ToString("0.#") + "% · 抓地 " +
                         (VehiclePhysics.OffRoadGripMultiplier * 100f).ToString("0.#") + "%");
                 }
@@ -342,7 +341,7 @@ namespace FentaTra
                     temporary.RemoveAt(i);
                 }
             }
-            foreach (var item in temporary) arrivals.Add(item.text);
+            foreach (var item in temporary) collected.Add(item.text);
             // Only the first car shows a save status, and only when it is not one of the two
             // success messages.
             if (car.id == 0 && game.accounts != null &&
@@ -350,9 +349,9 @@ namespace FentaTra
                 game.accounts.SaveStatus != "成绩已保存" &&
                 game.accounts.SaveStatus != "成绩自动保存")
             {
-                arrivals.Add(game.accounts.SaveStatus);
+                collected.Add(game.accounts.SaveStatus);
             }
-            return arrivals;
+            return collected;
         }
     }
 }

@@ -83,17 +83,17 @@ public static class FormulaModel
             var mesh = kv.Value;
             // Names have the form "Part::MaterialRole"; a name without "::" goes under Body and is
             // used whole as the role.
-            string[] role = kv.Key.Split(new[] { "::" }, System.StringSplitOptions.None);
-            string part = role.Length > 1 ? role[0] : "Body";
-            string materialRole = role[role.Length - 1];
-            var wheelAxis = root.transform.Find(part);
-            if (wheelAxis == null)
+            string[] nameParts = kv.Key.Split(new[] { "::" }, System.StringSplitOptions.None);
+            string part = nameParts.Length > 1 ? nameParts[0] : "Body";
+            string materialRole = nameParts[nameParts.Length - 1];
+            var partNode = root.transform.Find(part);
+            if (partNode == null)
             {
-                wheelAxis = new GameObject(part).transform;
-                wheelAxis.SetParent(root.transform, false);
+                partNode = new GameObject(part).transform;
+                partNode.SetParent(root.transform, false);
                 int w = System.Array.IndexOf(WheelNames, part);
                 // The wheel node sits at the hub so the hub-relative mesh lands back in place.
-                if (w >= 0) wheelAxis.localPosition = WheelCenter(w);
+                if (w >= 0) partNode.localPosition = WheelCenter(w);
             }
 
             Color tint = Color.white;
@@ -112,7 +112,7 @@ public static class FormulaModel
                 case "Visor": tint = Art.Hex("#225466"); metallic = .9f; smooth = .95f; break;
             }
             var go = new GameObject(materialRole);
-            go.transform.SetParent(wheelAxis, false);
+            go.transform.SetParent(partNode, false);
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>().sharedMaterial = Art.Material(materialRole, tint, metallic, smooth, texture);
         }

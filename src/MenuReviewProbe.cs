@@ -69,18 +69,18 @@ namespace FentaTra {
 			game.BeginRace();
 			game.weather.Reset();
 			game.state = RaceState.Racing;
-			foreach (RaceCar node in game.cars) {
+			foreach (RaceCar car in game.cars) {
 				// The player sits at 380; the others are spaced 28 apart after a 40 gap and split
 				// across both sides of the track.
-				float reviewStart = 380 + (node.id == 0 ? 0 : 40 + node.id * 28);
-				node.position = game.track.Point(reviewStart, node.id % 2 == 0 ? 1.8f : -1.8f);
-				node.RefreshProjection();
+				float reviewStart = 380 + (car.id == 0 ? 0 : 40 + car.id * 28);
+				car.position = game.track.Point(reviewStart, car.id % 2 == 0 ? 1.8f : -1.8f);
+				car.RefreshProjection();
 				Vector3 direction = game.track.Direction(reviewStart);
-				node.yaw = Mathf.Atan2(direction.x, direction.z) * Mathf.Rad2Deg;
-				node.speed = 61.111115f;
-				node.throttle = 1;
-				node.SyncPresentation();
-				node.Render(1);
+				car.yaw = Mathf.Atan2(direction.x, direction.z) * Mathf.Rad2Deg;
+				car.speed = 61.111115f;
+				car.throttle = 1;
+				car.SyncPresentation();
+				car.Render(1);
 			}
 			game.raceTime = 0;
 			game.ers[0].Configure("soltero", 312, 1);

@@ -78,7 +78,7 @@ namespace FentaTra
                         if(!SolidBox.Overlap(A,B,out normal,out depth)) continue;
                         // Splits the overlap evenly between both cars, with a small margin so they
                         // do not touch again next pass.
-                        var out_=normal*(depth+.006f)*.5f; safe[a]-=out_; safe[b]+=out_; Corrections++; changed=true;
+                        var separation=normal*(depth+.006f)*.5f; safe[a]-=separation; safe[b]+=separation; Corrections++; changed=true;
                     }
                     // The first pass resolves barriers from the pre-step position so a fast car
                     // cannot pass through solids.

@@ -254,7 +254,7 @@ namespace FentaTra
                 : "固定：按住全油门    可调节：从滑块起点向右滑动，越往右油门越深", 55, 336, 1490, 30, 21, muted);
             // Hit-testing goes through the same list that drew the controls, so the first visible
             // control under the pointer wins, with lower action numbers first.
-            var layoutE = Event.current;
+            var currentEvent = Event.current;
             for (int action = 0; action < 4; action++)
             {
                 if (!MobileDrive.Visible(action)) continue;
@@ -262,21 +262,21 @@ namespace FentaTra
                 // what races use at design width.
                 var controlArea = MobileDrive.ControlRect(action, 1600, H);
                 DrawMobileControl(action, controlArea, action == controlDrag);
-                if (layoutE.type == EventType.MouseDown && controlArea.Contains(layoutE.mousePosition))
-                { controlDrag = action; layoutE.Use(); }
+                if (currentEvent.type == EventType.MouseDown && controlArea.Contains(currentEvent.mousePosition))
+                { controlDrag = action; currentEvent.Use(); }
             }
-            if (controlDrag >= 0 && layoutE.type == EventType.MouseDrag)
+            if (controlDrag >= 0 && currentEvent.type == EventType.MouseDrag)
             {
                 var controlArea = MobileDrive.ControlRect(controlDrag, 1600, H);
                 var buttonArea = MobileDrive.ButtonRect(controlDrag, 1600, H);
                 // The button centre keeps its offset from the control centre, so the control moves
                 // with the pointer and does not jump to centre on it.
                 MobileDrive.SetButtonCentre(controlDrag,
-                    layoutE.mousePosition + buttonArea.center - controlArea.center, 1600, H);
-                layoutE.Use();
+                    currentEvent.mousePosition + buttonArea.center - controlArea.center, 1600, H);
+                currentEvent.Use();
             }
             // Releasing anywhere ends the drag, even outside any control.
-            if (layoutE.type == EventType.MouseUp) controlDrag = -1;
+            if (currentEvent.type == EventType.MouseUp) controlDrag = -1;
             if (Button("恢复默认", 55, 220, 240, 48)) MobileDrive.ResetLayout();
             GUI.enabled = !accounts.Busy;
             if (Button(ControlReview.Enabled ? "保存测试设置" : "保存到账号", 315, 220, 340, 48, true, 24))
@@ -370,7 +370,7 @@ namespace FentaTra
             if (Button("筛选 / 刷新", 1200, 453, 344, 41, false, 20)) {
                 // The lap filter must parse as a whole number from 1 to 9999; anything else leaves
                 // the filter unchanged and shows a message.
-                if (int.TryParse(filterInput, out int f) && f>0 && f<=9999){ accounts.FilterLaps=f; accounts.LoadBoards(); }
+                if (int.TryParse(filterInput, out int f) && f>0 && f<=RaceSetup.MaxHistoryLaps){ accounts.FilterLaps=f; accounts.LoadBoards(); }
                 else accounts.Message="筛选圈数必须为1–9999的正整数";
             }
             GUI.enabled = true;
@@ -462,17 +462,17 @@ namespace FentaTra
                 return;
             }
             float panelWidth = 242, panelHeight = 138;
-            float x2 = width - speedWidth - panelWidth - 32, y2 = speedY;
-            Rect(x2, y2, panelWidth, panelHeight, new Color(.018f, .055f, .08f, .98f));
-            Rect(x2, y2, 5, panelHeight, electric);
-            T("ERS", x2 + 16, y2 + 9, 78, 32, 29, electric);
-            T("已就绪", x2 + 96, y2 + 6, panelWidth - 111, 38, 29, electric, TextAnchor.MiddleRight);
-            Rect(x2 + 16, y2 + 51, panelWidth - 32, 43, electric);
+            float panelX = width - speedWidth - panelWidth - 32, panelY = speedY;
+            Rect(panelX, panelY, panelWidth, panelHeight, new Color(.018f, .055f, .08f, .98f));
+            Rect(panelX, panelY, 5, panelHeight, electric);
+            T("ERS", panelX + 16, panelY + 9, 78, 32, 29, electric);
+            T("已就绪", panelX + 96, panelY + 6, panelWidth - 111, 38, 29, electric, TextAnchor.MiddleRight);
+            Rect(panelX + 16, panelY + 51, panelWidth - 32, 43, electric);
             T((player == 0 ? "空格键" : "左 Shift") + "  ·  释放",
-                x2 + 21, y2 + 54, panelWidth - 42, 36, 24, new Color(.01f, .04f, .06f),
+                panelX + 21, panelY + 54, panelWidth - 42, 36, 24, new Color(.01f, .04f, .06f),
                 TextAnchor.MiddleCenter);
-            T("3 秒增强  /  3 秒恢复", x2 + 16, y2 + 100, panelWidth - 32, 25, 18, white, TextAnchor.MiddleCenter);
-            Rect(x2 + 7, y2 + panelHeight - 5, panelWidth - 14, 4, electric);
+            T("3 秒增强  /  3 秒恢复", panelX + 16, panelY + 100, panelWidth - 32, 25, 18, white, TextAnchor.MiddleCenter);
+            Rect(panelX + 7, panelY + panelHeight - 5, panelWidth - 14, 4, electric);
         }
 
         /// <summary>
@@ -1009,7 +1009,7 @@ namespace FentaTra
             {
                 T("在线好友点击邀请，即可进入赛前大厅", 584, 700, 921, 34, 22, muted);
                 // At most two invites are shown, newest first.
-                for (int i = Math.Min(2, online.Invites.Count), shown = 0; shown < i; shown++)
+                for (int count = Math.Min(2, online.Invites.Count), shown = 0; shown < count; shown++)
                 {
                     var invite = online.Invites[online.Invites.Count - 1 - shown];
                     float y = 747 + shown * 56;
@@ -1107,11 +1107,11 @@ namespace FentaTra
             var mine = Array.Find(room.members, m => m.id == online.MyId);
             // Remaining tyre time in seconds, never below zero; 0 when this player is not in the
             // member list.
-            double myDeadline = mine == null ? 0 : Math.Max(0, mine.tyre_deadline - online.ServerNow);
+            double myTyreSecondsLeft = mine == null ? 0 : Math.Max(0, mine.tyre_deadline - online.ServerNow);
             T("我的开局轮胎", 584, 491, 168, 40, 22, muted);
             for (int t = 0; t < 3; t++)
             {
-                GUI.enabled = room.state == "lobby" && mine != null && myDeadline > 0;
+                GUI.enabled = room.state == "lobby" && mine != null && myTyreSecondsLeft > 0;
                 if (Button(TyreConfig.Label((TyreKind)t), 754 + t * 145, 491, 132, 40, mine != null && mine.tyre == t, 21))
                     online.Send(new OnlinePacket { type = "tyre", tyre = t });
             }
@@ -1124,7 +1124,7 @@ namespace FentaTra
                 online.Command("start", "", "");
             GUI.enabled = true;
             T(room.members.Length < 2 ? "等待好友进入后开始选择"
-                : myDeadline > 0 ? "选胎剩余 " + Math.Ceiling(myDeadline) + " 秒 · 不选择默认" + TyreConfig.Label((TyreKind)(room.tuning?.lobbyDefaultTyre ?? 1))
+                : myTyreSecondsLeft > 0 ? "选胎剩余 " + Math.Ceiling(myTyreSecondsLeft) + " 秒 · 不选择默认" + TyreConfig.Label((TyreKind)(room.tuning?.lobbyDefaultTyre ?? 1))
                 : "轮胎已锁定 · 赛道和圈数分别以先选者为准",
                 584, 535, 923, 27, 19, muted);
             T("大厅聊天", 584, 565, 690, 29, 21, white);
@@ -1294,7 +1294,7 @@ namespace FentaTra
                 {
                     // This filter only animates the displayed speed index.
                     shownIndex[p] = Mathf.Lerp(shownIndex[p], game.cars[p].DisplayIndex,
-                        PresentationMath.Blend(Time.unscaledDeltaTime, 0.12f));
+                        PresentationMath.Blend(Time.unscaledDeltaTime, TyreConfig.DisplayResponse));
                 }
             }
         }
@@ -1394,7 +1394,7 @@ namespace FentaTra
         {
             // Laps stay between 1 and 50; a value outside this range is clamped before drawing, so
             // the caller can receive a changed value even when no button is pressed.
-            value = Mathf.Clamp(value, 1, 50);
+            value = Mathf.Clamp(value, 1, RaceSetup.MaxLaps);
             // The caller's GUI.enabled is saved and restored, so a disabled stepper stays fully
             // disabled and the per-button limits only narrow it.
             bool enabled = GUI.enabled;
@@ -1404,7 +1404,7 @@ namespace FentaTra
             if (Button("−", x, y, side, h, false, 27)) value--;
             GUI.enabled = enabled;
             T(value + " 圈", x + side + 6, y, w - 2 * side - 12, h, 24, white, TextAnchor.MiddleCenter);
-            GUI.enabled = enabled && value < 50;
+            GUI.enabled = enabled && value < RaceSetup.MaxLaps;
             if (Button("+", x + w - side, y, side, h, false, 27)) value++;
             GUI.enabled = enabled;
             return value;
@@ -1623,14 +1623,14 @@ namespace FentaTra
                 float mapX = MobileDrive.Enabled ? width - 435 : 17, mapY = MobileDrive.Enabled ? 125 : H - 218;
                 Rect(mapX, mapY, mapW, mapH, ink);
                 GUI.DrawTexture(new Rect(mapX + 7, mapY + 7, mapW - 14, mapH - 21), game.minimap);
-                foreach (var car2 in game.cars)
+                foreach (var other in game.cars)
                 {
-                    var mp = game.Map(car2.position);
+                    var mp = game.Map(other.position);
                     // Map coordinates (0–1) go through a 512x256 image with a 10-pixel border and
                     // are then scaled to the drawn size; y is flipped because texture rows run
                     // upward.
                     Rect(mapX + 7 + (10 + mp.x * 492) / 512 * (mapW - 14) - 3,
-                        mapY + 7 + (1 - (10 + mp.y * 236) / 256) * (mapH - 21) - 3, 6, 6, car2 == car ? c : car2.color);
+                        mapY + 7 + (1 - (10 + mp.y * 236) / 256) * (mapH - 21) - 3, 6, 6, other == car ? c : other.color);
                 }
             }
             float viewY = MobileDrive.Enabled ? split ? 570 : H - 58 : H - 71f, viewButtonWidth = split ? 144 : 210, viewCentre = width / 2f;
@@ -1674,7 +1674,7 @@ namespace FentaTra
                 GUI.enabled=true;
                 // Tyre and repair work at the same time, so the stop takes the longer of the two;
                 // a tyre change takes 1 second.
-                float duration=Mathf.Max(pitChoice[player]>=0?1f:0,
+                float duration=Mathf.Max(pitChoice[player]>=0?TyreConfig.ServiceSeconds:0,
                     pitRepair[player]?CrashRules.RepairSeconds(car.damage.Grade):0);
                 T("并行作业 · 预计 "+duration.ToString("F1")+" 秒",x+panelW/2+5,y+135,panelW/2-20,43,19,white,TextAnchor.MiddleCenter);
                 // Confirming needs at least one job chosen.
@@ -1732,8 +1732,8 @@ namespace FentaTra
                     int place = podium[slot]; RaceCar winner = place < finishers.Count ? finishers[place] : null;
                     // The block tops are 210, 235 and 260, so the blocks are 150, 125 and 100
                     // tall.
-                    float px = 345 + slot * 310, ph = place == 0 ? 210 : place == 1 ? 235 : 260, py = ph;
-                    Rect(px, py, 288, 360 - ph, new Color(.13f, .16f, .2f));
+                    float px = 345 + slot * 310, py = place == 0 ? 210 : place == 1 ? 235 : 260;
+                    Rect(px, py, 288, 360 - py, new Color(.13f, .16f, .2f));
                     T(winner == null ? "—" : winner.team, px, py - 42, 288, 40, 22, white, TextAnchor.MiddleCenter);
                     T(winner == null ? "空缺" : place == 0 ? "冠军" : place == 1 ? "亚军" : "季军", px, py + 15, 288, 60, 36, place == 0 ? orange : muted, TextAnchor.MiddleCenter);
                 }

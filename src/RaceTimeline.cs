@@ -89,11 +89,11 @@ namespace FentaTra
             if (!discontinuity && movement > 0f && movement <= 35f &&
                 time >= previousTime)
             {
-                var firstDistance = previousDistance < 0f ? 0 :
+                var firstPoint = previousDistance < 0f ? 0 :
                     Mathf.Max(0, Mathf.FloorToInt(previousDistance / Spacing) + 1);
-                var lastDistance = Mathf.FloorToInt(distance / Spacing);
-                if (previousDistance < 0f && distance >= 0f) firstDistance = 0;
-                for (var i = firstDistance; i <= lastDistance; i++)
+                var lastPoint = Mathf.FloorToInt(distance / Spacing);
+                if (previousDistance < 0f && distance >= 0f) firstPoint = 0;
+                for (var i = firstPoint; i <= lastPoint; i++)
                 {
                     while (crossings.Count <= i) crossings.Add(double.NaN);
                     // Only the first passing of each point is kept.

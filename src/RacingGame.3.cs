@@ -74,14 +74,14 @@ namespace FentaTra {
         }
         void BuildTiming(){timingDistance=null;timingTime=null;if(replay==null)return;
             var poses=replay.poses;timingDistance=new double[poses.Length];timingTime=new float[poses.Length];
-            var first=game.track.Project(poses[0].position,-1);int previous=first.index;float previousDistance=first.distance;
+            var first=game.track.Project(poses[0].position,-1);int previousIndex=first.index;float previousDistance=first.distance;
             // A start just behind the line projects near the end of the lap; it is shifted
             // negative so cumulative distance starts near zero instead of a full lap ahead.
             double cumulative=previousDistance>Circuit.Length*.5f?previousDistance-Circuit.Length:previousDistance,last=cumulative;
             for(int i=0;i<poses.Length;i++){
                 // Projection is seeded with the previous index so nearby track sections are not
                 // confused, and Delta wraps across the start line.
-                var c=game.track.Project(poses[i].position,previous);previous=c.index;if(i>0)cumulative+=Circuit.Delta(previousDistance,c.distance);previousDistance=c.distance;
+                var c=game.track.Project(poses[i].position,previousIndex);previousIndex=c.index;if(i>0)cumulative+=Circuit.Delta(previousDistance,c.distance);previousDistance=c.distance;
                 // Distance is clamped to never decrease and never exceed five laps, which keeps
                 // the array sorted for the binary search in AtDistance.
                 last=Math.Min(Circuit.Length*5f,Math.Max(last,cumulative));timingDistance[i]=last;timingTime[i]=poses[i].t;
@@ -184,7 +184,7 @@ namespace FentaTra {
             bool show=game.state!=RaceState.Countdown&&game.state!=RaceState.Finished&&game.raceLaps==5&&!c.Done;
             // The ghost is hidden before the green light and after its own recorded duration,
             // which also keeps the interpolation time inside the stored poses.
-            float time=(float)game.raceTime;show&=time>=0&&time<=replay.duration;model.gameObject.SetActive(show);if(!show)return;
+            float time=game.raceTime;show&=time>=0&&time<=replay.duration;model.gameObject.SetActive(show);if(!show)return;
             // Cursor stays at most at poses.Length-2 so cursor+1 is always a valid index; it walks
             // forward and back from the previous frame, so a steady race costs a step or two per
             // frame instead of a search.
@@ -275,16 +275,16 @@ namespace FentaTra {
         public static bool Opening(float s,float margin=0){if(!PitLane.InRange(s))return false;for(int i=0;i<8;i++)if(Mathf.Abs(Circuit.Delta(Gate(i),s))<HalfOpening-margin)return true;return false;}
         public static Vector3 Point(Circuit track,int team,float offset){return track.Point(Gate(team),PitLane.Barrier+offset)+Vector3.up*.09f;}
         public static Vector3 Waypoint(Circuit track,Vector3 from,Vector3 target,float radius){
-            var app=track.Project(from);var aim=track.Project(target);float boundary=PitLane.Barrier;
+            var origin=track.Project(from);var aim=track.Project(target);float boundary=PitLane.Barrier;
             // When both points are on the same side of the pit barrier no detour is needed.
-            bool side=app.lateral>boundary;if(side==(aim.lateral>boundary))return target;
+            bool side=origin.lateral>boundary;if(side==(aim.lateral>boundary))return target;
             int team=0;float nearest=float.MaxValue;
             // Picks the gate with the smallest combined distance from start and target.
-            for(int i=0;i<8;i++){float value=Mathf.Abs(Circuit.Delta(app.distance,Gate(i)))+Mathf.Abs(Circuit.Delta(aim.distance,Gate(i)));if(value<nearest){nearest=value;team=i;}}
-            float lateral=radius+.6f;var local=Point(track,team,side?lateral:-lateral);
+            for(int i=0;i<8;i++){float value=Mathf.Abs(Circuit.Delta(origin.distance,Gate(i)))+Mathf.Abs(Circuit.Delta(aim.distance,Gate(i)));if(value<nearest){nearest=value;team=i;}}
+            float lateral=radius+.6f;var approachPoint=Point(track,team,side?lateral:-lateral);
             // More than 0.22 from the gate, the car first aims at the approach side; once there,
             // it aims through to the far side.
-            return Mathf.Abs(Circuit.Delta(app.distance,Gate(team)))>.22f?local:Point(track,team,side?-lateral:lateral);
+            return Mathf.Abs(Circuit.Delta(origin.distance,Gate(team)))>.22f?approachPoint:Point(track,team,side?-lateral:lateral);
         }
         public static bool Clear(Circuit track,Vector3 from,Vector3 to,float radius){
             var a=track.Project(from);var b=track.Project(to);if(!PitLane.InRange(b.distance))return true;

@@ -178,7 +178,7 @@ namespace FentaTra
             racePlayers = 1;
             raceLaps = room.race_laps;
             OnlineRaceId = room.race;
-            weather.Configure(raceLaps, 100f * track.Definition.PaceRatio, new System.Random(OnlineERSSeed(room.race, "weather")));
+            weather.Configure(raceLaps, 100f * track.Definition.PaceRatio, new System.Random(OnlineSeed(room.race, "weather")));
             foreach (var person in roster)
             {
                 // Online cars are all human-driven. Their physics come from the network, so AI
@@ -186,7 +186,7 @@ namespace FentaTra
                 var car = new RaceCar(track, cars.Count, person.skin) { team = person.team, networkId = person.id, automatic = false, aiPhysics = false, aiTier = AITier.None };
                 car.Reset(room.race_laps, (TyreKind)person.tyre, person.grid);
                 car.automatic = false;
-                car.onlineERS.Configure(room.track, OnlineERSSeed(room.race, person.id), car.BasePerformanceIndex);
+                car.onlineERS.Configure(room.track, OnlineSeed(room.race, person.id), car.BasePerformanceIndex);
                 // ERS is disabled per car when the server does not support it, so all clients
                 // agree.
                 if (!online.SupportsERS) car.onlineERS.Disable();
@@ -240,7 +240,7 @@ namespace FentaTra
         /// "race:id" and never from the runtime's string hash. Unchecked arithmetic lets it wrap on
         /// overflow instead of throwing; for example, "a" alone would give 17*31+97 = 624.
         /// </summary>
-        static int OnlineERSSeed(string race, string id)
+        static int OnlineSeed(string race, string id)
         {
             int hash = 17;
             string text = race + ":" + id;
@@ -293,7 +293,7 @@ namespace FentaTra
                 if (i == 0) { raceCamera = camera; camera.tag = "MainCamera"; camera.gameObject.AddComponent<AudioListener>(); }
                 var engine = new GameObject("Player " + (i + 1) + " engine");
                 engine.transform.SetParent(transform);
-                var console = engine.AddComponent<EngineSound>(); console.game = this; console.playerIndex = i;
+                var engineSound = engine.AddComponent<EngineSound>(); engineSound.game = this; engineSound.playerIndex = i;
             }
             var audio = new GameObject("Collision and fire audio");
             audio.transform.SetParent(transform);
@@ -512,7 +512,7 @@ namespace FentaTra
         /// Time trial always uses 5 laps. Otherwise laps are clamped to 1–50.
         /// </summary>
         public void ChooseLaps(int laps) { if (state == RaceState.Menu) setup.laps = setup.mode == RaceMode.TimeTrial ? 5 : LapCount(laps); }
-        static int LapCount(int laps) { return Mathf.Clamp(laps, 1, 50); }
+        static int LapCount(int laps) { return Mathf.Clamp(laps, 1, RaceSetup.MaxLaps); }
 
         public void BeginRace()
         {
@@ -554,8 +554,8 @@ namespace FentaTra
             track.barriers.Reset();
             var singleScores = SingleRaceScores.Load(accounts != null && accounts.LoggedIn ? accounts.User.id : "guest", track.Definition.Id, 5);
             // The stored best seconds are divided by 5. With no stored score, 0 is passed.
-            float rankBest = singleScores.Length != 0 ? (float)(singleScores[0].seconds / 5.0) : 0f;
-            EliteDriving.Assign(cars, racePlayers, random, rankBest);
+            float personalAverage = singleScores.Length != 0 ? (float)(singleScores[0].seconds / 5.0) : 0f;
+            EliteDriving.Assign(cars, racePlayers, random, personalAverage);
             // Both ERS controllers are always configured. The second uses index 1 when there is no
             // second human.
             for (int i = 0; i < 2; i++) ers[i].Configure(track.Definition.Id, random.Next(), i < racePlayers ? cars[i].BasePerformanceIndex : 1f);

@@ -89,11 +89,11 @@ namespace FentaTra
                         game.raceCamera.Render();
                         // The blit resolves the 4x multisampled target into a plain texture of the
                         // same size, and ReadPixels reads from that texture.
-                        RenderTexture scaled = RenderTexture.GetTemporary(target.width, target.height, 0, RenderTextureFormat.ARGB32);
-                        Graphics.Blit(target, scaled);
-                        RenderTexture.active = scaled;
+                        RenderTexture resolved = RenderTexture.GetTemporary(target.width, target.height, 0, RenderTextureFormat.ARGB32);
+                        Graphics.Blit(target, resolved);
+                        RenderTexture.active = resolved;
                         pixels.ReadPixels(new Rect(0, 0, target.width, target.height), 0, 0); pixels.Apply(false);
-                        RenderTexture.active = null; RenderTexture.ReleaseTemporary(scaled);
+                        RenderTexture.active = null; RenderTexture.ReleaseTemporary(resolved);
                         // Five-digit zero padding keeps the frames in order when sorted by name,
                         // up to 99999 frames.
                         File.WriteAllBytes(Path.Combine(folder, "frames/frame_" + frame.ToString("D5") + ".jpg"), pixels.EncodeToJPG(96));
@@ -148,7 +148,6 @@ namespace FentaTra
             {
                 Begin("soltero", 1); RaceCar c = game.Player; float s = 180f;
                 Quaternion q = game.track.Rotation(s); float side = -1f;
-                Vector3 into = -(q * Vector3.right);
                 float edge = game.track.barriers.Edge(s, (int)side);
                 // The car starts 2.2 m inside the left barrier at rest. Its velocity is 8 m/s
                 // sideways toward that barrier and 49 m/s along the track, so it scrapes the rail.
@@ -160,7 +159,7 @@ namespace FentaTra
                 // The velocity here is mostly sideways, -58 across and 8 along, so the car hits
                 // the left barrier almost head on. crashAnchor is the barrier point that the shot
                 // 5 camera orbits.
-                Begin("soltero", 1); RaceCar c = game.Player; float s = 180f; Quaternion q = game.track.Rotation(s); float side = -1; Place(c, s, -7f, 0); Vector3 v = q * new Vector3(-58f, 0, 8f); c.yaw = Quaternion.LookRotation(v).eulerAngles.y; c.SetVelocity(v); c.SyncPresentation(); c.Render(1); crashAnchor = game.track.Point(s, (float)side * game.track.barriers.Edge(s, (int)side)); crashHeading = q;
+                Begin("soltero", 1); RaceCar c = game.Player; float s = 180f; Quaternion q = game.track.Rotation(s); float side = -1; Place(c, s, -7f, 0); Vector3 v = q * new Vector3(-58f, 0, 8f); c.yaw = Quaternion.LookRotation(v).eulerAngles.y; c.SetVelocity(v); c.SyncPresentation(); c.Render(1); crashAnchor = game.track.Point(s, side * game.track.barriers.Edge(s, (int)side)); crashHeading = q;
             }
             if (shot == 6)
             {

@@ -172,26 +172,26 @@ namespace FentaTra
                 // At the ends of the path the neighbour indices are clamped, so the first and last
                 // tangents use the segment itself. A path with fewer than two points produces no
                 // quads.
-                Vector3 previousTangent = (path[Mathf.Min(i + 1, path.Length - 1)] - path[Mathf.Max(0, i - 1)]).normalized;
-                Vector3 futureTangent = (path[Mathf.Min(i + 2, path.Length - 1)] - path[i]).normalized;
-                Vector3 aStart = Vector3.Cross(previousTangent, Vector3.up).normalized;
-                Vector3 bStart = Vector3.Cross(futureTangent, Vector3.up).normalized;
+                Vector3 startTangent = (path[Mathf.Min(i + 1, path.Length - 1)] - path[Mathf.Max(0, i - 1)]).normalized;
+                Vector3 endTangent = (path[Mathf.Min(i + 2, path.Length - 1)] - path[i]).normalized;
+                Vector3 aStart = Vector3.Cross(startTangent, Vector3.up).normalized;
+                Vector3 aEnd = Vector3.Cross(endTangent, Vector3.up).normalized;
                 // When the tangent is nearly vertical, its cross product with up is close to zero.
                 // A fixed axis is then used so the ring still has a valid frame.
                 if (aStart.sqrMagnitude < .01f) aStart = Vector3.right;
-                if (bStart.sqrMagnitude < .01f) bStart = Vector3.right;
-                Vector3 cStart = Vector3.Cross(previousTangent, aStart).normalized;
-                Vector3 cEnd = Vector3.Cross(futureTangent, bStart).normalized;
+                if (aEnd.sqrMagnitude < .01f) aEnd = Vector3.right;
+                Vector3 cStart = Vector3.Cross(startTangent, aStart).normalized;
+                Vector3 cEnd = Vector3.Cross(endTangent, aEnd).normalized;
                 for (int j = 0; j < sides; j++)
                 {
                     float t0 = j * Mathf.PI * 2f / sides, t1 = (j + 1) * Mathf.PI * 2f / sides;
                     batch.Quad(path[i] + radius * (aStart * Mathf.Cos(t0) + cStart * Mathf.Sin(t0)),
                         path[i] + radius * (aStart * Mathf.Cos(t1) + cStart * Mathf.Sin(t1)),
-                        path[i + 1] + radius * (bStart * Mathf.Cos(t1) + cEnd * Mathf.Sin(t1)),
-                        path[i + 1] + radius * (bStart * Mathf.Cos(t0) + cEnd * Mathf.Sin(t0)),
+                        path[i + 1] + radius * (aEnd * Mathf.Cos(t1) + cEnd * Mathf.Sin(t1)),
+                        path[i + 1] + radius * (aEnd * Mathf.Cos(t0) + cEnd * Mathf.Sin(t0)),
                         new Vector2((float)j / sides, i * .15f), new Vector2((float)(j + 1) / sides, i * .15f),
                         new Vector2((float)(j + 1) / sides, (i + 1) * .15f), new Vector2((float)j / sides, (i + 1) * .15f));
-                    batch.SmoothLatest(aStart * Mathf.Cos(t0) + cStart * Mathf.Sin(t0), aStart * Mathf.Cos(t1) + cStart * Mathf.Sin(t1), bStart * Mathf.Cos(t1) + cEnd * Mathf.Sin(t1), bStart * Mathf.Cos(t0) + cEnd * Mathf.Sin(t0));
+                    batch.SmoothLatest(aStart * Mathf.Cos(t0) + cStart * Mathf.Sin(t0), aStart * Mathf.Cos(t1) + cStart * Mathf.Sin(t1), aEnd * Mathf.Cos(t1) + cEnd * Mathf.Sin(t1), aEnd * Mathf.Cos(t0) + cEnd * Mathf.Sin(t0));
                 }
             }
         }
@@ -284,12 +284,12 @@ namespace FentaTra
             }
 
             GameObject wheelGo = new GameObject("Live steering wheel");
-            Transform wrist = wheelGo.transform; wrist.SetParent(body, false);
+            Transform wheelTransform = wheelGo.transform; wheelTransform.SetParent(body, false);
             // The wheel and hands are only shown while a camera is close
             // enough to see them.
-            wrist.localPosition = V(0, .875f, .015f);
-            wrist.localRotation = Quaternion.Euler(18, 0, 0);
-            c.wheel = wrist;
+            wheelTransform.localPosition = V(0, .875f, .015f);
+            wheelTransform.localRotation = Quaternion.Euler(18, 0, 0);
+            c.wheel = wheelTransform;
 
             MeshBatch chassis = new MeshBatch();
             Box(chassis, V(0, 0, 0), V(.252f, .126f, .026f));
@@ -369,10 +369,10 @@ namespace FentaTra
             MeshBatch glassM = new MeshBatch();
             foreach (int side in new[] { -1, 1 }) Box(glassM, V(side * .640f, .888f, .372f), V(.128f, .060f, .005f));
             Bake(glassM, "Mirror glass", metal, mirrors, false);
-            MeshBatch wings = new MeshBatch();
+            MeshBatch seams = new MeshBatch();
             foreach (int side in new[] { -1, 1 })
-                Tube(wings, Curve(V(side * .600f, .753f, .120f), V(side * .650f, .690f, -.480f), V(side * .400f, .440f, -1.520f), 40), .012f, 8);
-            Bake(wings, "Sidepod accent seam", interior, body, true);
+                Tube(seams, Curve(V(side * .600f, .753f, .120f), V(side * .650f, .690f, -.480f), V(side * .400f, .440f, -1.520f), 40), .012f, 8);
+            Bake(seams, "Sidepod accent seam", interior, body, true);
         }
 
         /// <summary>

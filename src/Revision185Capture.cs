@@ -6,7 +6,7 @@ using UnityEngine.Rendering;
 
 namespace FentaTra
 {
-    // Evidence for 恢复之六. It does not create a second simulation or medical model.
+    // It does not create a second simulation or medical model.
     public sealed class Revision185Capture : MonoBehaviour
     {
         public RacingGame game;
@@ -35,12 +35,12 @@ namespace FentaTra
             foreach (string id in new[] { "monza", "spa", "interlagos" })
             {
                 Begin(id);
-                int outside = 0;
+                int corner = 0;
                 // Finds the sample with the largest curvature. The car is placed at index × Step,
                 // which turns the sample index into track distance.
                 for (int i = 1; i < game.track.curvature.Length; i++)
-                    if (game.track.curvature[i] > game.track.curvature[outside]) outside = i;
-                Place(outside * game.track.Step, 0, 0);
+                    if (game.track.curvature[i] > game.track.curvature[corner]) corner = i;
+                Place(corner * game.track.Step, 0, 0);
                 Look(game.Player.position, game.track.Rotation(game.Player.distance), new Vector3(-24, 60, -30));
                 yield return Capture(id + "-corner.png");
                 // The ground-layer debug shots run only on Interlagos, and only when the debug

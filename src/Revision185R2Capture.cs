@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace FentaTra
 {
-    // Evidence for 恢复之六·二例. Uses the same runtime rescue and racing systems.
+    // Uses the same runtime rescue and racing systems.
     public sealed class Revision185R2Capture : MonoBehaviour
     {
         public RacingGame game;

@@ -80,7 +80,7 @@ public sealed class TrailerAudio {
         RaceCar player = game.Player;
         // Fraction of the pit stop done while servicing, or −1 otherwise. Noise bursts play only
         // between 12% and 82%.
-        float crisis = player.pit.Phase == PitPhase.Servicing && player.pit.Duration > 0
+        float serviceFraction = player.pit.Phase == PitPhase.Servicing && player.pit.Duration > 0
             ? 1f - player.pit.Remaining / player.pit.Duration : -1;
         // 48000/30 = 1600 stereo frames per call, one video frame at 30 fps.
         for(int n = 0; n < Rate / 30; n++) {
@@ -89,7 +89,7 @@ public sealed class TrailerAudio {
                 RaceCar car = game.cars[c];
                 EngineTelemetry telemetry = car.engineState;
                 float sample = engines[c].Sample(telemetry.Rpm * (playback < 1 ? .8f : 1), telemetry.Load,
-                    Mathf.Clamp01(car.GroundSpeed / 91.66667f), car.retired ? 0 : gain[c],
+                    Mathf.Clamp01(car.GroundSpeed / VehiclePhysics.MaxSpeed), car.retired ? 0 : gain[c],
                     telemetry.ShiftCut, cockpit ? 1 : 0);
                 // Pan only attenuates: the far channel is cut and the near one stays at full
                 // level.
@@ -108,11 +108,11 @@ public sealed class TrailerAudio {
             // The scrape clip loops continuously, with its level set by scrapeGain.
             if(scrapeAt >= scrape.samples.Length) scrapeAt -= scrape.samples.Length;
             left += scrapeSample; right += scrapeSample;
-            if(crisis > .12f && crisis < .82f) {
+            if(serviceFraction > .12f && serviceFraction < .82f) {
                 // Switches on for 38% of each eighth of the service progress, giving pulsed noise.
-                float shiver = Mathf.Repeat(crisis * 8, 1) < .38f ? 1 : 0;
-                float pass = Noise() * .09f * shiver;
-                left += pass; right += pass;
+                float shiver = Mathf.Repeat(serviceFraction * 8, 1) < .38f ? 1 : 0;
+                float noise = Noise() * .09f * shiver;
+                left += noise; right += noise;
             }
             // Tanh soft-clips the summed mix before it is stored.
             output.Add((float)Math.Tanh(left));
@@ -184,11 +184,11 @@ public sealed class Trial182Capture : MonoBehaviour {
             car.SetVelocity(direction);
             car.steer = car.throttle = car.brake = 0;
             car.automatic = false;
-            TrackProjection index = circuit.Project(car.position, -1, 60);
-            car.index = index.index;
-            car.distance = index.distance;
-            car.lateral = index.lateral;
-            car.progress.Reset(index.distance, 5);
+            TrackProjection projection = circuit.Project(car.position, -1, 60);
+            car.index = projection.index;
+            car.distance = projection.distance;
+            car.lateral = projection.lateral;
+            car.progress.Reset(projection.distance, 5);
             car.SyncPresentation();
             car.Render(1);
             label = scenario == "light" ? "轻度斜擦 · 连续护栏凹陷吸能"

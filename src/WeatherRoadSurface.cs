@@ -174,8 +174,8 @@ namespace FentaTra
                     rainVertices[v+2] = tail + side;
                     rainVertices[v+3] = tail - side;
                     // Fade drops that pass very close to the camera.
-                    float pulse = Mathf.InverseLerp(1.2f, 4.0f, toEye.magnitude);
-                    byte alpha = (byte)((heavy ? 158 : 112) * pulse);
+                    float fade = Mathf.InverseLerp(1.2f, 4.0f, toEye.magnitude);
+                    byte alpha = (byte)((heavy ? 158 : 112) * fade);
                     var colour = new Color32(201, 224, 241, alpha);
                     for (int j = 0; j < 4; j++) rainColours[v+j] = colour;
                 }
