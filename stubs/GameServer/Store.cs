@@ -45,7 +45,7 @@ internal sealed class Race {
  public string FinishedAt;
 }
 
-// Wire types: the game's [Serializable] types, field for field (Account.cs, GhostCloud.cs, OnlineClient.2.cs).
+// Wire types: the game's [Serializable] types, field for field (Account.cs, GhostCloud.cs, GhostLap.cs).
 public sealed class AuthRequest { public string id, password; public bool native; }
 public sealed class ProfileRequest { public string team; public int skin; }
 public sealed class ControlRequest { public string controls; }
