@@ -503,7 +503,7 @@ namespace FentaTra
                 if (m.routeReady)
                 {
                     // Walking toward the car runs to the path end; retreating runs back to zero at
-                    // the slower speed.
+                    // RetreatSpeed.
                     var next = Mathf.MoveTowards(m.along, useClosestWork ? m.path.Length : 0, dt * (useClosestWork ? ApproachSpeed : RetreatSpeed));
                     var p = m.carAnchor + m.carRotation * m.path.At(next); p.y = m.standby.y;
                     var free = true;

@@ -191,8 +191,8 @@ namespace FentaTra
             if (!GameIdentity.Valid(gameName,teamNames,trackNames)) return false;
             CircuitTuning t=trackSettings==null ? null : Array.Find(trackSettings,x=>x!=null && x.id==id);
             if (t==null || t.values==null) return Apply();
-            // The track entry's Apply also applies that entry's own identity. Line 167 then
-            // overwrites it with the outer object's names.
+            // The track entry's Apply also applies that entry's own identity. The last line
+            // then overwrites it with the outer object's names.
             if (!t.values.Apply()) return false;
             return GameIdentity.Apply(gameName,teamNames,trackNames);
         }
